@@ -110,7 +110,7 @@ public class RalnonoOtp
             reqData = data;
         }
 
-        if (reqData.Length < MinPinLength || reqData.Length > MaxPinLength)
+        if (reqData.Length - 2 < MinPinLength || reqData.Length - 2 > MaxPinLength)
         {
             throw new ArgumentException($"PIN length must be between {MinPinLength} and {MaxPinLength} characters",
                 nameof(pin));

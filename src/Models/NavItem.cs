@@ -1,10 +1,34 @@
 using System;
+using System.Diagnostics.CodeAnalysis;
 using FidoKeyManager.Components;
 
 namespace FidoKeyManager.Models;
 
 public class NavItem : BaseClassPropertyChanged
 {
+    private readonly Func<object> _createView;
+    private object? _view;
+
+    /// <summary>
+    /// The header and title are resource keys read on every use, so both follow the language.
+    /// </summary>
+    [SetsRequiredMembers]
+    public NavItem(Pages page, DpiResourceString header, Func<object> createView, DpiResourceString title)
+    {
+        Page = page;
+        SetContent = () => header.Value;
+        IconKind = page.ToString();
+        _createView = createView;
+        Title = title;
+    }
+
+    public DpiResourceString Title { get; }
+
+    /// <summary>
+    /// The page's view, made on first use and kept, so the page keeps its state.
+    /// </summary>
+    public object View => _view ??= _createView();
+
     /// <summary>
     /// Called on every read of Content, not once, so the text can change later; call UpdateContent
     /// afterwards so bindings read it again.

@@ -5,16 +5,11 @@ using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Data;
-using FidoKeyManager.Assets.StaticResourceResolver;
 using FidoKeyManager.Components;
 using FidoKeyManager.Fido;
-using FidoKeyManager.Helpers;
 using FidoKeyManager.Models;
-using FidoKeyManager.Models.OtpCredFields;
-using FidoKeyManager.Native;
 using FidoKeyManager.Properties;
 using FidoKeyManager.Views;
-using FidoWinUsbDevice = FidoKeyManager.Native.WinUsb.FidoWinUsbDevice;
 
 namespace FidoKeyManager.ViewModels;
 
@@ -309,6 +304,9 @@ public partial class MainViewModel : BaseClassPropertyChanged
 
     public void OnFidoSelectedChanged()
     {
+        MainNavItems.Clear();
+        MainNavItems.AddRange(IsFidoSelected ? MainFidoNavItems : MainPkiNavItems);
+        CollectionViewSource.GetDefaultView(MainNavItems).Refresh();
         OnPropertyChanged("PkiModeSwitch");
         OnPkiDeviceCountChange();
         OnDeviceCountChange();

@@ -153,11 +153,11 @@ namespace FidoKeyManager.ViewModels
         }
 
         /// <summary>
-        /// Only PocketKey goes over HID. Every other type is treated as a PC/SC reader name.
+        /// A HID device path goes over HID. Any other path is treated as a PC/SC reader name.
         /// </summary>
         private WIN32_ERROR RunDevice(Func<WIN32_ERROR> action, string devicePath)
         {
-            if (Utils.GetDeviceType(devicePath) == DeviceType.PocketKey)
+            if (Utils.GetDeviceType(devicePath) == Utils.Type.Usb)
             {
                 return RunHid(action, devicePath);
             }

@@ -186,8 +186,8 @@ namespace FidoKeyManager.ViewModels
                     Resources.OK,
                     Resources.Cancel,
                     false,
-                    showMessageicon: false,
-                    messageBoxResult: result =>
+                    result: false,
+                    callback: result =>
                     {
                         // Only the last character is removed per call, and false reports that the
                         // text changed. For example, with a 15-character limit, a 16-character
@@ -246,7 +246,7 @@ namespace FidoKeyManager.ViewModels
                             Resources.OTPResetIsFailed,
                             Resources.OK,
                             null,
-                            showMessageicon: false
+                            showIcon: false
                         );
                     }
                 });
@@ -473,7 +473,7 @@ namespace FidoKeyManager.ViewModels
                 message,
                 null,
                 null,
-                showMessageicon: false
+                showIcon: false
             );
         }
 
@@ -484,7 +484,7 @@ namespace FidoKeyManager.ViewModels
                 return;
             }
             _enrollmentAborted = true;
-            if (SelectedDevice.DevicePath.GetDeviceType() == DeviceType.Fido)
+            if (SelectedDevice.DevicePath.GetDeviceType() == Utils.Type.Usb)
             {
                 _ctap2.SendCmdCancel();
             }
@@ -919,7 +919,7 @@ namespace FidoKeyManager.ViewModels
                         Resources.RenameFingerprintFailed,
                         null,
                         null,
-                        showMessageicon: false
+                        showIcon: false
                     );
                 }
             });

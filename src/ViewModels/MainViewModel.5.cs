@@ -727,10 +727,10 @@ namespace FidoKeyManager.ViewModels
             // The session is opened, certificates are read, and the session is closed before the
             // shared list is touched under the lock. Items are appended; this method does not
             // clear the list.
-            if (SelectedPkiItem != null && PkiOpen(showMsg: false))
+            if (SelectedPkiItem != null && PkiOpen(login: false))
             {
                 var certs = _ralnonoPki.EnumerateCertificates();
-                PkiClose(showMsg: false);
+                PkiClose(logout: false);
 
                 lock (_pkiCertLock)
                 {

@@ -497,7 +497,7 @@ namespace FidoKeyManager.ViewModels
 
                 if (!valid)
                 {
-                    _ = MessageBox(caption, message);
+                    MessageBox(caption, message);
                     return;
                 }
 
@@ -515,7 +515,7 @@ namespace FidoKeyManager.ViewModels
                 // is checked before the result code, so it overrides every other message.
                 if (RalnonoPki.LastError == RalnonoPki.RalnonoPkiError.PinLocked)
                 {
-                    _ = MessageBox(caption, Resources.PINIsLocked);
+                    MessageBox(caption, Resources.PINIsLocked);
                     return;
                 }
 
@@ -537,13 +537,13 @@ namespace FidoKeyManager.ViewModels
                     if (valid)
                         callback(true);
                     else
-                        _ = MessageBox(caption, msg);
+                        MessageBox(caption, msg);
                     return;
                 }
 
-                // OK is enabled only on success, so the close-and-navigate branch of the callback
-                // can only run after a successful action.
-                _ = MessageBox(caption, msg, showCancel: true, okEnabled: valid, callback: callback);
+                // OK reports the result, so the close-and-navigate branch of the callback can
+                // only run after a successful action.
+                MessageBox(caption, msg, result: valid, callback: callback);
             });
         }
 
@@ -612,7 +612,7 @@ namespace FidoKeyManager.ViewModels
                 Busy = false;
 
                 string message = importResult ? Resources.CertificateImportSuccessful : RalnonoPki.LastError == RalnonoPki.RalnonoPkiError.PinIncorrect ? Resources.PasswordIsWrong : Resources.FailedToImportCertificate;
-                _ = MessageBox(Resources.AddCertificate, message, okEnabled: importResult);
+                MessageBox(Resources.AddCertificate, message, result: importResult);
 
                 // After a wrong password the page stays open so the password can be entered again.
                 if (RalnonoPki.LastError != RalnonoPki.RalnonoPkiError.PinIncorrect)
@@ -715,7 +715,7 @@ namespace FidoKeyManager.ViewModels
                 Busy = false;
 
                 string message = success ? Resources.RenamePKISuccessful : Resources.RenamePKIFailed;
-                _ = MessageBox(Resources.PKIRename, message, okEnabled: success);
+                MessageBox(Resources.PKIRename, message, result: success);
 
                 ToTargetPage();
             });

@@ -10,7 +10,7 @@ namespace FidoKeyManager.ViewModels
 {
     public partial class MainViewModel
     {
-        public static string[] Languages { get; set; }  // Available Languages
+        public static string[] Languages { get; set; } = ["EN", "CN", "JP", "ES"];  // Available Languages
         public static string CurrentCulture => CultureInfo.CurrentUICulture.Name; // Current Culture
 
         /// <summary>

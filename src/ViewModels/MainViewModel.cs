@@ -1,8 +1,6 @@
 using FidoKeyManager.Components;
 using FidoKeyManager.Fido;
 using FidoKeyManager.Models;
-using FidoKeyManager.Resources;
-using FidoKeyManager.Utils;
 using FidoKeyManager.Views;
 using Microsoft.Win32;
 using System;
@@ -113,7 +111,6 @@ namespace FidoKeyManager.ViewModels
         private bool _loadingPkiCertList;
         private PkiItem _savedPkiItem;
         private PkiAuthenActions _pkiAuthenAction;
-        private RelayCommand<object> _onPkiNavItemClicked;
         private RelayCommand<object> _pkiPinSaveButtonCommand;
         private RelayCommand<object> _pkiPinCancelButtonCommand;
         private RelayCommand<object> _pkiCertDeleteButtonCommand;
@@ -161,7 +158,9 @@ namespace FidoKeyManager.ViewModels
 
         private static List<NavItem> MainPkiNavItems { get; } = [
             new NavItem(NavItem.Pages.Home,             new DpiResourceString("Navigation_HomeHeader"),           () => new HomeView(),            new DpiResourceString("Navigation_HomeTitle")),
-            new NavItem(NavItem.Pages.PkiCertMain,      new DpiResourceString("Navigation_PkiHeader"),            () => new PkiCertMainView(),     new DpiResourceString("Navigation_PkiTitle")),
+            new NavItem(NavItem.Pages.AuthPkiUserPinCert, new DpiResourceString("Navigation_PkiHeader"),          () => new PkiCertMainView(),     new DpiResourceString("Navigation_PkiTitle")),
+            new NavItem(NavItem.Pages.PkiManagement,    new DpiResourceString("Management"),                      () => new PkiManagementView(),   new DpiResourceString("Navigation_PkiTitle")),
+            new NavItem(NavItem.Pages.PkiInitialization,new DpiResourceString("Navigation_InitializationHeader"), () => new PkiInitializationView(),new DpiResourceString("Navigation_PkiTitle")),
             new NavItem(NavItem.Pages.About,            new DpiResourceString("Navigation_AboutHeader"),          () => new AboutView(),           new DpiResourceString("Navigation_AboutTitle"))
         ];
 
@@ -174,6 +173,7 @@ namespace FidoKeyManager.ViewModels
         public static List<NavItem> AppNavItems { get; } = [
             new NavItem(NavItem.Pages.Application,      new DpiResourceString("Navigation_ApplicationHeader"),    () => new AppMainView(),         new DpiResourceString("Navigation_ApplicationTitle")),
             new NavItem(NavItem.Pages.FactoryReset,     new DpiResourceString("Navigation_FactoryResetHeader"),   () => new FactoryResetView(),    new DpiResourceString("Navigation_FactoryResetTitle")),
+            new NavItem(NavItem.Pages.SetPocketKeyPin,    new DpiResourceString("SetPocketKeyPIN"),                   () => new PocketKeyChangePinView(), new DpiResourceString("SetPocketKeyPIN")),
             new NavItem(NavItem.Pages.ChangePocketKeyPin, new DpiResourceString("Navigation_PocketKeyChangePinHeader"), () => new PocketKeyChangePinView(), new DpiResourceString ("Navigation_PocketKeyChangePinTitle")),
             new NavItem(NavItem.Pages.ChangeOtpPin,       new DpiResourceString("Navigation_OtpChangePinHeader"),     () => new OtpChangePinView(), new DpiResourceString("Navigation_OtpChangePinTitle"))
         ];
@@ -190,11 +190,11 @@ namespace FidoKeyManager.ViewModels
         ];
 
         public static List<NavItem> FingerprintNavItems { get; } = [
-            new NavItem(NavItem.Pages.FingerprintMain,      new DpiResourceString("Navigation_FingerprintHeader"), () => new FingerprintMainView(),      new DpiResourceString("Navigation_FingerprintTitle")),
+            new NavItem(NavItem.Pages.FingerprintMain,      new DpiResourceString("Navigation_FingerprintHeader"), () => new FpListView(),      new DpiResourceString("Navigation_FingerprintTitle")),
             new NavItem(NavItem.Pages.AuthPocketKeyPin,       new DpiResourceString("Navigation_PocketKeyAuthenHeader2")   , () => new PocketKeyAuthenView(),   new DpiResourceString("Navigation_FingerprintTitle")),
-            new NavItem(NavItem.Pages.FingerprintRegistration, new DpiResourceString("Navigation_FingerprintRegistrationHeader"), () => new FingerprintRegistrationView(), new DpiResourceString("Navigation_FingerprintTitle")),
-            new NavItem(NavItem.Pages.FingerprintEdit,      new DpiResourceString("Navigation_FingerprintHeader"), () => new FingerprintEditView(),      new DpiResourceString("Navigation_FingerprintTitle")),
-            new NavItem(NavItem.Pages.FingerprintDelete,    new DpiResourceString("Navigation_FingerprintHeader"), () => new FingerprintDeleteView(),    new DpiResourceString("Navigation_FingerprintTitle"))
+            new NavItem(NavItem.Pages.FingerprintAdd, new DpiResourceString("Navigation_FingerprintRegistrationHeader"), () => new FingerprintRegistrationView(), new DpiResourceString("Navigation_FingerprintTitle")),
+            new NavItem(NavItem.Pages.FingerprintEdit,      new DpiResourceString("Navigation_FingerprintHeader"), () => new FpEditView(),      new DpiResourceString("Navigation_FingerprintTitle")),
+            new NavItem(NavItem.Pages.FingerprintDelete,    new DpiResourceString("Navigation_FingerprintHeader"), () => new FpDeleteView(),    new DpiResourceString("Navigation_FingerprintTitle"))
         ];
 
         public static List<NavItem> OtpNavItems { get; } = [
@@ -208,27 +208,42 @@ namespace FidoKeyManager.ViewModels
         public static List<NavItem> PkiInitializationNavItems { get; } = [
             new NavItem(NavItem.Pages.PkiInitialization,         new DpiResourceString("Navigation_InitializationHeader"), () => new PkiInitializationMainView(),   new DpiResourceString("Navigation_PkiTitle")),
             new NavItem(NavItem.Pages.AuthPkiSoPinInitToken, new DpiResourceString("Navigation_InitializationHeader"), () => new PkiInitializeTokenView(),new DpiResourceString("Navigation_PkiTitle")),
-            new NavItem(NavItem.Pages.ChangePkiSoPin,            new DpiResourceString("Navigation_InitializationHeader"), () => new PkiChangeTokenPinView(),   new DpiResourceString("Navigation_PkiTitle"))
+            new NavItem(NavItem.Pages.AuthPkiSoPinUnblockUserPin, new DpiResourceString("UnblockUserPIN"),              () => new PkiUnblockUserPinView(),   new DpiResourceString("Navigation_PkiTitle")),
+            new NavItem(NavItem.Pages.PkiSettings,               new DpiResourceString("Navigation_PkiSettingsHeader"),    () => new PkiSettingsView(),         new DpiResourceString("Navigation_PkiSettingsHeader"))
         ];
 
         public static List<NavItem> PkiManagementNavItems { get; } = [
-            new NavItem(NavItem.Pages.PkiCertMain,      new DpiResourceString("Navigation_PkiCertMainHeader"),           () => new PkiCertMainView(),        new DpiResourceString("Navigation_PkiCertMainHeader")),
             new NavItem(NavItem.Pages.AuthPkiUserPinRename,   new DpiResourceString("Navigation_PkiRenameHeader"),      () => new PkiRenameTokenView(),     new DpiResourceString("Navigation_PkiTokenAuthenHeader")),
-            new NavItem(NavItem.Pages.AuthPkiUserPinCert, new DpiResourceString("Navigation_PkiAddCertHeader"), () => new PkiAddCertView(), new DpiResourceString("Navigation_PkiTokenAuthenHeader"))            
+            new NavItem(NavItem.Pages.ChangePkiUserPin,       new DpiResourceString("ChangeUserPIN"),                   () => new PkiChangeTokenPinView(),  new DpiResourceString("Navigation_PkiTitle")),
+            new NavItem(NavItem.Pages.ChangePkiSoPin,         new DpiResourceString("ChangeSOPIN"),                     () => new PkiChangeTokenPinView(),  new DpiResourceString("Navigation_PkiTitle"))
         ];
 
         public static List<NavItem> PkiSettingsNavItems { get; } = [
-            new NavItem(NavItem.Pages.PkiSettings,    new DpiResourceString("Navigation_PkiSettingsHeader"),    () => new PkiSettingsView(), new DpiResourceString("Navigation_PkiSettingsHeader"))
+            new NavItem(NavItem.Pages.PkiSettingsLabel,   new DpiResourceString("TokenLabelSetup"),       () => new PkiSettingsLabelView(),   new DpiResourceString("Navigation_PkiSettingsHeader")),
+            new NavItem(NavItem.Pages.PkiSettingsSoPin,   new DpiResourceString("AdminSecurityPINSetup"), () => new PkiSettingsSoPinView(),   new DpiResourceString("Navigation_PkiSettingsHeader")),
+            new NavItem(NavItem.Pages.PkiSettingsUserPin, new DpiResourceString("UserAccessPINSetup"),    () => new PkiSettingsUserPinView(), new DpiResourceString("Navigation_PkiSettingsHeader"))
         ];
 
         /// <summary>
-        /// Holds the same NavItem objects as the three PKI lists, so refreshing this list covers
+        /// Pages the PKI flows reach from a button, not from a list: the certificate list with its
+        /// password and delete pages, and the rename page after the user PIN.
+        /// </summary>
+        public static List<NavItem> PkiCertNavItems { get; } = [
+            new NavItem(NavItem.Pages.PkiCertMain,         new DpiResourceString("Navigation_PkiCertMainHeader"), () => new PkiCertMainView(),   new DpiResourceString("Navigation_PkiCertMainHeader")),
+            new NavItem(NavItem.Pages.AuthPkiCertPassword, new DpiResourceString("Navigation_PkiAddCertHeader"),  () => new PkiAddCertView(),    new DpiResourceString("Navigation_PkiCertMainHeader")),
+            new NavItem(NavItem.Pages.PkiCertDelete,       new DpiResourceString("Delete"),                       () => new PkiCertDeleteView(), new DpiResourceString("Navigation_PkiCertMainHeader")),
+            new NavItem(NavItem.Pages.PkiRename,           new DpiResourceString("Navigation_PkiRenameHeader"),   () => new PkiRenameTokenView(), new DpiResourceString("Navigation_PkiTitle"))
+        ];
+
+        /// <summary>
+        /// Holds the same NavItem objects as the four PKI lists, so refreshing this list covers
         /// all of them.
         /// </summary>
         public static List<NavItem> PkiNavItems { get; } = [
             .. PkiInitializationNavItems,
             .. PkiManagementNavItems,
-            .. PkiSettingsNavItems
+            .. PkiSettingsNavItems,
+            .. PkiCertNavItems
         ];
 
         /// <summary>
@@ -704,7 +719,7 @@ namespace FidoKeyManager.ViewModels
             var item = FingerprintNavItems.FirstOrDefault(x => x.Page == page);
 
             // Counterpart of the KeySlot check: AuthPocketKeyPin means BioEnrollment only while
-            // Fingerprint is the main item. FingerprintRegistration matches no case below and
+            // Fingerprint is the main item. FingerprintAdd matches no case below and
             // keeps whatever target was set before.
             if (item != null && SelectedMainNavItem.Page == NavItem.Pages.Fingerprint)
             {

@@ -18,8 +18,8 @@ public partial class LanguageView : UserControl
     public void ComboBox_PreviewMouseDown(object sender, MouseEventArgs e)
     {
         // Marking the event handled keeps the ComboBox's own mouse handling from undoing the
-        // toggle.
-        if (sender is ComboBox comboBox)
+        // toggle. A click on an item of the open list passes through, so the item is picked.
+        if (sender is ComboBox comboBox && ItemsControl.ContainerFromElement(comboBox, (DependencyObject)e.OriginalSource) == null)
         {
             comboBox.IsDropDownOpen = !comboBox.IsDropDownOpen;
             e.Handled = true;
