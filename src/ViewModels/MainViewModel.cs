@@ -144,7 +144,7 @@ namespace FidoKeyManager.ViewModels
         private RelayCommand<object> _touchCancelButtonCommand;
 
         /// <summary>
-        /// Home and About also appear in MainPkiNavItems, but as separate NavItem objects.
+        /// Home, PkiInitialization and About also appear in MainPkiNavItems, but as separate NavItem objects.
         /// </summary>
         private static List<NavItem> MainFidoNavItems { get; } = [
             new NavItem(NavItem.Pages.Home,             new DpiResourceString("Navigation_HomeHeader"),           () => new HomeView(),            new DpiResourceString("Navigation_HomeTitle")),
