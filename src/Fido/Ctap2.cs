@@ -227,26 +227,19 @@ public class Ctap2
 
     public WIN32_ERROR PinSetPin(string newPin)
     {
-        if (!PadPin(newPin, out var padded))
-        {
-            return WIN32_ERROR.ERROR_INVALID_PASSWORD;
-        }
-
-        var err = CreateSharedSecret(out var secret);
-        if (err != WIN32_ERROR.NO_ERROR)
-        {
-            return err;
-        }
-
-        var newPinEnc = secret!.Encrypt(padded);
-        var map = ClientPinMap(ClientPin.SetPin)
-            .Add(3, secret.PlatformKey.ToCbor())
-            .Add(4, secret.Authenticate(newPinEnc))
-            .Add(5, newPinEnc);
-        return SendCbor(AUTH_CLIENT_PIN, map, out _);
+        return SendNewPin(null, newPin);
     }
 
     public WIN32_ERROR PinChangePin(string currentPin, string newPin)
+    {
+        return SendNewPin(currentPin, newPin);
+    }
+
+    /// <summary>
+    /// setPIN without a current PIN, changePIN with one; the shared secret authenticates newPinEnc
+    /// followed by pinHashEnc.
+    /// </summary>
+    private WIN32_ERROR SendNewPin(string? currentPin, string newPin)
     {
         if (!PadPin(newPin, out var padded))
         {
@@ -260,12 +253,16 @@ public class Ctap2
         }
 
         var newPinEnc = secret!.Encrypt(padded);
-        var pinHashEnc = secret.Encrypt(PinHash(currentPin));
-        var map = ClientPinMap(ClientPin.ChangePin)
+        var pinHashEnc = currentPin == null ? Array.Empty<byte>() : secret.Encrypt(PinHash(currentPin));
+        var map = ClientPinMap(currentPin == null ? ClientPin.SetPin : ClientPin.ChangePin)
             .Add(3, secret.PlatformKey.ToCbor())
             .Add(4, secret.Authenticate([.. newPinEnc, .. pinHashEnc]))
-            .Add(5, newPinEnc)
-            .Add(6, pinHashEnc);
+            .Add(5, newPinEnc);
+        if (currentPin != null)
+        {
+            map.Add(6, pinHashEnc);
+        }
+
         return SendCbor(AUTH_CLIENT_PIN, map, out _);
     }
 
