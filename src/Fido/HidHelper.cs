@@ -22,11 +22,19 @@ public class HidHelper : ICtapTransport
 
     private readonly Action<bool> _waitUserTouch;
     private readonly object _writeLock = new();
-    private HidStream? _stream;
+    private Stream? _stream;
 
     public HidHelper(Action<bool> waitUserTouch)
     {
         _waitUserTouch = waitUserTouch;
+    }
+
+    /// <summary>
+    /// Talks over an open stream of 65-byte reports (report id, then the packet).
+    /// </summary>
+    internal HidHelper(Action<bool> waitUserTouch, Stream stream) : this(waitUserTouch)
+    {
+        _stream = stream;
     }
 
     /// <summary>
@@ -142,7 +150,7 @@ public class HidHelper : ICtapTransport
         }
     }
 
-    private void Write(HidStream stream, uint cid, byte cmd, byte[] data)
+    private void Write(Stream stream, uint cid, byte cmd, byte[] data)
     {
         lock (_writeLock)
         {
@@ -168,12 +176,12 @@ public class HidHelper : ICtapTransport
                 var count = Math.Min(data.Length - offset, report.Length - header);
                 Array.Copy(data, offset, report, header, count);
                 offset += count;
-                stream.Write(report);
+                stream.Write(report, 0, report.Length);
             }
         }
     }
 
-    private WIN32_ERROR Receive(HidStream stream, uint cid, byte cmd, out byte[] response)
+    private WIN32_ERROR Receive(Stream stream, uint cid, byte cmd, out byte[] response)
     {
         response = Array.Empty<byte>();
         var touch = false;
@@ -241,12 +249,12 @@ public class HidHelper : ICtapTransport
     /// <summary>
     /// The next packet on this channel, without the report id.
     /// </summary>
-    private static byte[] Read(HidStream stream, uint cid)
+    private static byte[] Read(Stream stream, uint cid)
     {
+        var report = new byte[PacketSize + 1];
         while (true)
         {
-            var report = stream.Read();
-            if (report.Length > PacketSize && BinaryPrimitives.ReadUInt32BigEndian(report.AsSpan(1)) == cid)
+            if (stream.Read(report, 0, report.Length) > PacketSize && BinaryPrimitives.ReadUInt32BigEndian(report.AsSpan(1)) == cid)
             {
                 return report[1..(PacketSize + 1)];
             }
