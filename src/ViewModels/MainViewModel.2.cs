@@ -372,6 +372,9 @@ public partial class MainViewModel : BaseClassPropertyChanged
                     case NavItem.Pages.Otp:
                         navItem.IsVisible = SelectedDevice.HasOtp;
                         break;
+                    default:
+                        navItem.IsVisible = true;
+                        break;
                 }
             }
             else
