@@ -20,8 +20,12 @@ public class Ctap2
     public const byte AUTH_GET_INFO = 0x04;
     public const byte AUTH_CLIENT_PIN = 0x06;
     public const byte AUTH_RESET = 0x07;
+    public const byte AUTH_BIO_ENROLLMENT = 0x09;
     public const byte AUTH_CREDENTIAL_MANAGEMENT = 0x0A;
     public const byte AUTH_SELECTION = 0x0B;
+    /// <summary>The prototype commands a CTAP 2.1 pre-release key (Fido2Pre) takes in place of 0x09 and 0x0A.</summary>
+    public const byte AUTH_BIO_ENROLLMENT_PRE = 0x40;
+    public const byte AUTH_CREDENTIAL_MANAGEMENT_PRE = 0x41;
 
     private const byte CTAP2_ERR_INVALID_OPTION = 0x2C;
     private const byte CTAP2_ERR_PIN_INVALID = 0x31;
@@ -176,6 +180,7 @@ public class Ctap2
         PinProtocol = info.pinUvAuthProtocols.Contains(2) ? PinProtocol.Two
             : info.pinUvAuthProtocols.Contains(1) || info.options.ContainsKey("clientPin") ? PinProtocol.One
             : PinProtocol.Zero;
+        Fido2Pre = info.versions.Contains("FIDO_2_1_PRE") && !info.versions.Contains("FIDO_2_1");
         return WIN32_ERROR.NO_ERROR;
     }
 
@@ -681,7 +686,8 @@ public class Ctap2
 
     /// <summary>
     /// Sends a CTAP2 request (command byte, then CBOR) and splits the answer into its status and data.
-    /// The builders give an empty request when they fail.
+    /// The builders give an empty request when they fail. A pre-release key gets bio enrollment and
+    /// credential management under their prototype command bytes.
     /// </summary>
     private WIN32_ERROR Exchange(byte[] request, out byte status, out byte[] data)
     {
@@ -690,6 +696,11 @@ public class Ctap2
         if (request.Length == 0)
         {
             return WIN32_ERROR.ERROR_INVALID_PARAMETER;
+        }
+
+        if (Fido2Pre && request[0] is AUTH_BIO_ENROLLMENT or AUTH_CREDENTIAL_MANAGEMENT)
+        {
+            request = [request[0] == AUTH_BIO_ENROLLMENT ? AUTH_BIO_ENROLLMENT_PRE : AUTH_CREDENTIAL_MANAGEMENT_PRE, .. request[1..]];
         }
 
         var err = Send(Cid, CtapHid.Cbor, request, out var response);

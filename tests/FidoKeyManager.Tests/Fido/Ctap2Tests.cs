@@ -132,6 +132,20 @@ public class Ctap2Tests
     }
 
     [Fact]
+    public void PreReleaseKey_AfterGetInfoGetsCredentialManagementAsPrototypeCommand()
+    {
+        var (key, ctap) = Create();
+        key.Prototype = true;
+        key.Info = CBORObject.NewMap().Add(1, CBORObject.NewArray().Add("FIDO_2_0").Add("FIDO_2_1_PRE"));
+        key.Rps = [(CBORObject.NewMap().Add("id", "a.example"), [0xA1], [])];
+        var total = 0;
+
+        Assert.Equal(WIN32_ERROR.NO_ERROR, ctap.AuthenticatorGetInfo(out _));
+        Assert.Equal(WIN32_ERROR.NO_ERROR, ctap.CredentialManagementEnumerateRps(key.Token, Login(ctap), out var rps, ref total));
+        Assert.Equal(("a.example", 1), (rps.Single().id, total));
+    }
+
+    [Fact]
     public void EnrollBeginThenNextSample_KeepTheTemplateAndCountDown()
     {
         var (key, ctap) = Create(protocol: 1);

@@ -18,6 +18,8 @@ internal sealed class ScriptedAuthenticator : ICtapTransport
     public int? Permissions;
     public int LastPinSubCommand;
     public byte? FailWith;
+    /// <summary>A CTAP 2.1 pre-release key: bio enrollment and credential management only as 0x40 and 0x41.</summary>
+    public bool Prototype;
     public CBORObject Info = CBORObject.NewMap();
     public List<(CBORObject Rp, byte[] Hash, CBORObject[] Creds)> Rps = [];
     public byte[] TemplateId = [0x11, 0x22];
@@ -42,8 +44,10 @@ internal sealed class ScriptedAuthenticator : ICtapTransport
         {
             0x04 => ((byte)0, Info),
             0x06 => ClientPin(request),
-            0x09 => Bio(request),
-            0x0A => CredMgmt(request),
+            0x09 when !Prototype => Bio(request),
+            0x0A when !Prototype => CredMgmt(request),
+            0x40 when Prototype => Bio(request),
+            0x41 when Prototype => CredMgmt(request),
             _ => ((byte)0x01, (CBORObject?)null)
         };
         response = [status, .. answer?.EncodeToBytes(CBOREncodeOptions.DefaultCtap2Canonical) ?? []];
