@@ -12,7 +12,8 @@ public static class KeyImportManager
     /// </summary>
     public static DisposableList<KeyX509Certificates> LoadCertificates(string pfxPath, string pfxPassword)
     {
-        X509Certificate2Collection all = X509CertificateLoader.LoadPkcs12CollectionFromFile(pfxPath, pfxPassword, X509KeyStorageFlags.Exportable);
+        X509Certificate2Collection all = X509CertificateLoader.LoadPkcs12CollectionFromFile(pfxPath, pfxPassword, X509KeyStorageFlags.Exportable,
+            new Pkcs12LoaderLimits { PreserveCertificateAlias = true });
         var result = new DisposableList<KeyX509Certificates>();
         var cas = all.Where(c => !c.HasPrivateKey).ToList();
         foreach (X509Certificate2 cert in all.Where(c => c.HasPrivateKey))
