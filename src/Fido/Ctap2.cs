@@ -180,8 +180,14 @@ public class Ctap2
         PinProtocol = info.pinUvAuthProtocols.Contains(2) ? PinProtocol.Two
             : info.pinUvAuthProtocols.Contains(1) || info.options.ContainsKey("clientPin") ? PinProtocol.One
             : PinProtocol.Zero;
-        Fido2Pre = info.versions.Contains("FIDO_2_1_PRE") && !info.versions.Contains("FIDO_2_1");
+        Fido2Pre = IsFido2Pre(info.versions);
         return WIN32_ERROR.NO_ERROR;
+    }
+
+    /// <summary>A CTAP 2.1 pre-release key lists FIDO_2_1_PRE and not FIDO_2_1.</summary>
+    public static bool IsFido2Pre(ICollection<string> versions)
+    {
+        return versions.Contains("FIDO_2_1_PRE") && !versions.Contains("FIDO_2_1");
     }
 
     public WIN32_ERROR AuthenticatorReset()

@@ -1,4 +1,3 @@
-using System.Linq;
 using FidoKeyManager.Components;
 using FidoKeyManager.Fido;
 
@@ -31,15 +30,7 @@ public class DeviceItem : BaseClassPropertyChanged
     public bool HasPki { get; private set; }
     public string SerialNumber { get; private set; }
 
-    /// <summary>A CTAP 2.1 pre-release key: it lists FIDO_2_1_PRE and not FIDO_2_1.</summary>
-    public bool Fido2Pre
-    {
-        get
-        {
-            var versions = Protocol.Split(", ");
-            return versions.Contains("FIDO_2_1_PRE") && !versions.Contains("FIDO_2_1");
-        }
-    }
+    public bool Fido2Pre => Ctap2.IsFido2Pre(Protocol.Split(", "));
 
     public DeviceItem(DeviceType model, string deviceName, string devicePath, string firmwareVersion, string firmwareThd89,
         string firmwareThm36, string aaguid, string protocol, bool pinPresent, bool hasCredMgmt, bool hasFingerprint,
