@@ -60,8 +60,11 @@ public static partial class BaseX
 
     private static EncodingType[] DetectEncoding(string s)
     {
+        // Base32 pads to a multiple of eight characters. That padding tells nothing of the case
+        // or the alphabet, so it is left out of both checks.
+        var body = s.Length % 8 == 0 ? s.TrimEnd('=') : s;
         // Estrai la parte "alfabetica" (senza numeri)
-        var sNoDigits = new string(s.Where(c => !char.IsDigit(c)).ToArray());
+        var sNoDigits = new string(body.Where(c => !char.IsDigit(c)).ToArray());
 
         // Indicatori forti
         bool allLower = sNoDigits.All(char.IsLower);
@@ -72,7 +75,7 @@ public static partial class BaseX
         bool has89or0 = s.Any(c => "89".Contains(c) || c == '0');
 
         // Base32: solo A-Z e 2-7 senza distinzione di maiuscole (niente 0/1/8/9), niente '+' '/', no '=' nel body cleaned
-        var upper = s.ToUpperInvariant();
+        var upper = body.ToUpperInvariant();
         bool isValidBase32 = upper.All(c => "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".Contains(c)) && !has89or0;
 
         // Base64: caratteri AZ az 0-9 + / =

@@ -123,6 +123,7 @@ public class OtpTests
     [Theory]
     [InlineData("MY======", "66")]
     [InlineData("MZXW6YTBOI", "666F6F626172")]
+    [InlineData("MZXW6YQ=", "666F6F62")]
     [InlineData("mzxw 6ytb\noi", "666F6F626172")]
     [InlineData("GEZDGNBVGY3TQOJQGEZDGNBVGY3TQOJQ", "3132333435363738393031323334353637383930")]
     public void Base32Secrets_DecodeRfc4648(string secret, string hex)
