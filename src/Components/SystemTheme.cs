@@ -140,9 +140,10 @@ public class SystemThemeWatcher : IDisposable
 
             if (result == 0 && !token.IsCancellationRequested)
             {
-                // Invoke blocks this thread until handlers finish, so notifications are delivered
-                // one at a time.
-                AppDispatcher.Invoke(() =>
+                // BeginInvoke queues the handlers without waiting for them, so a Stop on the UI
+                // thread cannot wait for this thread while it waits for the UI thread. The UI
+                // thread still runs them one at a time.
+                AppDispatcher.BeginInvoke(() =>
                 {
                     ThemeChanged?.Invoke();
                 });
