@@ -659,6 +659,8 @@ namespace FidoKeyManager.Pki
             {
                 LastError = RalnonoPkiError.None;
                 Session.SetPin(currentPin, newPin);
+                // The stored PIN follows the change, so Relogin after a reload uses the new one.
+                _loginInfo.EncryptedPin = DataProtectionHelper.EncryptString(newPin);
                 return true;
             }
             catch (CommonT.Pkcs11Exception ex)
