@@ -260,6 +260,8 @@ namespace FidoKeyManager.ViewModels
         /// </summary>
         private void RemoveDevice(string devicePath)
         {
+            bool reselect = false;
+            DeviceItem? next = null;
             lock (_deviceListLock)
             {
 
@@ -273,10 +275,15 @@ namespace FidoKeyManager.ViewModels
                     }
                     if (SelectedDeviceItem == d)
                     {
-                        _ = AppDispatcher.Invoke(() => SelectedDeviceItem = DeviceList.Count > 0 ? DeviceList[0] : null);
+                        reselect = true;
+                        next = DeviceList.Count > 0 ? DeviceList[0] : null;
                     }
                 }
             }
+            // Set on the UI thread only once _deviceListLock is released, which the UI thread
+            // takes to read DeviceList's changes.
+            if (reselect)
+                _ = AppDispatcher.Invoke(() => SelectedDeviceItem = next);
         }
 
         /// <summary>

@@ -600,6 +600,7 @@ namespace FidoKeyManager.ViewModels
             Busy = true;
             var list = _ralnonoPki.EnumerateTokens();
             
+            PkiItem? selected;
             // Order matters. Tokens that are gone are removed first, survivors are refreshed, and
             // then serials not yet listed are added. oldPkiSerialNumbers is built after the
             // removals, so a token that was removed and later returns is added again.
@@ -645,10 +646,12 @@ namespace FidoKeyManager.ViewModels
                 {
                     RunTask(() => CurrentPage = Models.NavItem.Pages.Home);
                 }
-                // Runs synchronously on the UI thread while _pkiListLock is still held, so the
-                // selection is made against the list as just rebuilt.
-                AppDispatcher.Invoke(() => SelectedPkiItem = oldSelected ?? (PkiList.Count > 0 ? PkiList[0] : null));
+                // The selection is taken from the list as just rebuilt, under the lock.
+                selected = oldSelected ?? (PkiList.Count > 0 ? PkiList[0] : null);
             }
+            // Set on the UI thread only once _pkiListLock is released: the UI thread takes that
+            // lock to read PkiList's changes, so waiting for it while holding the lock deadlocks.
+            AppDispatcher.Invoke(() => SelectedPkiItem = selected);
             Busy = false;
         }
 
