@@ -83,22 +83,28 @@ namespace FidoKeyManager.ViewModels
         private void UpdateOtpPasswords()
         {
             // Device reads run outside the lock so UI readers of OtpList are not held up during
-            // device I/O; only the assignments take the lock.
+            // device I/O; only the copy of the list and the assignments take the lock. Each code
+            // goes to the item it was read for, even if the list is cleared meanwhile.
             RunTask(() =>
             {
+                List<OtpItem> items;
+                lock (_otpListLock)
+                {
+                    items = [.. OtpList];
+                }
                 var passwords = new List<string>();
-                for (var i = 0; i < OtpList.Count; i++)
+                for (var i = 0; i < items.Count; i++)
                 {
                     // A slot whose code cannot be read gets an empty password.
-                    var secret = GetOtpSecretCode(OtpList[i].Slot, OtpList[i].Setting.Type);
+                    var secret = GetOtpSecretCode(items[i].Slot, items[i].Setting.Type);
                     passwords.Add(secret);
                 }
 
                 lock (_otpListLock)
                 {
-                    for (var i = 0; i < OtpList.Count; i++)
+                    for (var i = 0; i < items.Count; i++)
                     {
-                        OtpList[i].Password = passwords[i];
+                        items[i].Password = passwords[i];
                     }
                 }
             });
