@@ -303,12 +303,14 @@ public partial class IconButton : UserControl
         if (d is not IconButton ib)
             return;
 
-        // Handle RootStackEntry cleanup from the old root value
-        if (e.OldValue is FrameworkElement oldRoot)
+        // Handle RootStackEntry cleanup from the old root value, or from the container the button
+        // resolved while AttachedRoot was unset. Only a root this button pushed is released.
+        if (ib._attachedRoot is FrameworkElement oldRoot)
         {
             var oldWin = Window.GetWindow(oldRoot);
-            if (oldWin is not null)
+            if (oldWin is not null && ib._pushedAttachedRoot)
                 DecrementAttachedRoot(oldWin, oldRoot);
+            ib._pushedAttachedRoot = false;
 
             // If the handler is attached to the old root's window, detach it
             // and let AttachWindowHandler re-evaluate below using the new root.
