@@ -72,16 +72,17 @@ public partial class IconImage : UserControl
         try
         {
             // Support pack URIs like "Resources/name.png" (leading slash optional)
-            // and absolute file URIs.
+            // and absolute file URIs. A leading slash marks a resource path even where .NET
+            // would read it as an absolute file path.
             string path = ImageSourcePath!;
             if (!Uri.TryCreate(path, UriKind.Absolute, out var _) ||
-                new Uri(path, UriKind.RelativeOrAbsolute).Scheme == "file")
+                path.StartsWith('/'))
             {
                 // Make pack URI if it's a local resource path
-                if (!path.StartsWith("pack:", StringComparison.OrdinalIgnoreCase) && !path.StartsWith('/'))
+                if (!path.StartsWith("pack:", StringComparison.OrdinalIgnoreCase))
                 {
                     // treat as Resources relative path
-                    path = $"pack://application:,,,/{path}";
+                    path = $"pack://application:,,,/{path.TrimStart('/')}";
                 }
             }
 
