@@ -643,7 +643,7 @@ public partial class MainViewModel : BaseClassPropertyChanged
             var appVersion = Assembly.GetExecutingAssembly().GetName().Version;
             if (appVersion != null)
             {
-                version = $"{appVersion.Major}.{appVersion.Minor}.{appVersion.Revision}";
+                version = $"{appVersion.Major}.{appVersion.Minor}.{appVersion.Build}";
             }
 
             return version;
