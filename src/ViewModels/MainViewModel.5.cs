@@ -633,6 +633,7 @@ namespace FidoKeyManager.ViewModels
                         if (item.IsValid)
                         {
                             PkiList.Add(item);
+                            oldPkiSerialNumbers.Add(t.SerialNumber);
                         }
                     }
                 }
