@@ -242,6 +242,7 @@ namespace FidoKeyManager.Pki
             }
             catch (Exception)
             {
+                _pkcs11Library?.Dispose();
                 _pkcs11Library = null;
                 LastError = RalnonoPkiError.DllNotFound;
                 return false;
