@@ -67,7 +67,7 @@ namespace FidoKeyManager.Views
 				foreach (var mergedDictionary in Application.Current.Resources.MergedDictionaries)
 				{
 					if (mergedDictionary.Contains(resourceKey))
-						return (mergedDictionary[resourceKey] as SolidColorBrush ?? FallbackBrush); ;
+						return mergedDictionary[resourceKey] as SolidColorBrush ?? FallbackBrush;
 				}
 			}
 			// The ConverterParameter element is a second source, used only when no merged
