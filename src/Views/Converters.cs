@@ -134,19 +134,19 @@ namespace FidoKeyManager.Views
 
            if (dataContext is not null)
            {
-               var btn = sender as System.Windows.Controls.TextBox;
-               var newName = btn?.Text;
-               if (newName is null || btn is null)
+               var textBox = sender as System.Windows.Controls.TextBox;
+               var newName = textBox?.Text;
+               if (newName is null || textBox is null)
                   return;
 
                // The validator may rewrite newName through ref. Assigning Text raises TextChanged
                // again, so this handler runs once more with the rewritten text.
                if (!dataContext.ValidateTemplateFriendlyNameValue(ref newName)) // Manage the invalid char by limit the behavior on text box control
                {
-                  btn.Text = newName;
+                  textBox.Text = newName;
                   // Replacing Text moves the caret, so it is put back at the end to keep typing
                   // natural.
-                  btn.Select(btn.Text.Length, 0);
+                  textBox.Select(textBox.Text.Length, 0);
                }
            }
         }
