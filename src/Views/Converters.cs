@@ -248,32 +248,31 @@ namespace FidoKeyManager.Views
       {
          // Values order: [0] label, [1] PIN-set flag, [2] retries left, [3] credential-management
          // flag. The flags are compared with Boolean's "True" text.
-         string Result;
-         Result = (values[0].ToString() + ": ");
-         var IsSetPin = values[1].ToString();
+         var result = values[0].ToString() + ": ";
+         var isPinSet = values[1].ToString();
          var retriesLeft = values[2].ToString();
          var isSupportCredMgt = values[3].ToString();
 
-         if ((IsSetPin != null) && (retriesLeft != null) && (isSupportCredMgt != null))
+         if ((isPinSet != null) && (retriesLeft != null) && (isSupportCredMgt != null))
          {
-            Result += ((IsSetPin == "True") ? Properties.Resources.PINIsSet : Properties.Resources.PINIsNotSet);
+            result += ((isPinSet == "True") ? Properties.Resources.PINIsSet : Properties.Resources.PINIsNotSet);
 
-            if (IsSetPin == "True")
+            if (isPinSet == "True")
             {
                // RetriesLeft must contain '_', and the count goes where it stands. Without '_',
                // retries[1] throws.
                var retries = Properties.Resources.RetriesLeft.Split('_');
-               Result += Utils.JoinWords(",", retries[0], retriesLeft, retries[1]);
+               result += Utils.JoinWords(",", retries[0], retriesLeft, retries[1]);
 
             }
             if (isSupportCredMgt == "True")
             {
-               Result += Utils.JoinWords(",", Properties.Resources.SupportCredentialManagement);
+               result += Utils.JoinWords(",", Properties.Resources.SupportCredentialManagement);
             }
 
          }
 
-         return Result;
+         return result;
       }
 
       public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
