@@ -491,11 +491,11 @@ public partial class IconButton : UserControl
                 return;
         }
 
-        var followCommand = Command;
-        var followParameter = CommandParameter;
-        if (followCommand is not null && followCommand.CanExecute(followParameter))
+        var command = Command;
+        var parameter = CommandParameter;
+        if (command is not null && command.CanExecute(parameter))
         {
-            followCommand.Execute(followParameter);
+            command.Execute(parameter);
             // The key is marked handled only when the command runs, so a command that cannot
             // execute lets the key reach the focused element.
             e.Handled = true;
