@@ -301,9 +301,7 @@ namespace FidoKeyManager.Views
                DeviceType.PocketKeyPlusBio => "PocketKeyPlusBio.png",
                _ => "PocketKey.png"
             };
-#pragma warning disable IL2026
             imagePath = "pack://application:,,,/Resources/" + resource;
-#pragma warning restore IL2026
          }
          return imagePath;
       }
