@@ -180,7 +180,7 @@ public class BioEnrollment
     {
         var data = map.EncodeToBytes(CBOREncodeOptions.DefaultCtap2Canonical);
         var bytes = new byte[data.Length + 1];
-        bytes[0] = 0x09; // bioEnrollment
+        bytes[0] = Ctap2.AUTH_BIO_ENROLLMENT;
         Array.Copy(data, 0, bytes, 1, data.Length);
         return bytes;
     }
