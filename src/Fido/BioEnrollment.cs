@@ -192,11 +192,11 @@ public class BioEnrollment
     /// </summary>
     private static byte[] GetPinUvAuthParam(byte[] pinUvAuthToken, SharedSecret sharedSecret, SubCommand subCommand, CBORObject paramMap)
     {
-        var options = paramMap?.EncodeToBytes(CBOREncodeOptions.DefaultCtap2Canonical) ?? Array.Empty<byte>();
-        var bytes = new byte[2 + options.Length];
+        var encodedParams = paramMap?.EncodeToBytes(CBOREncodeOptions.DefaultCtap2Canonical) ?? Array.Empty<byte>();
+        var bytes = new byte[2 + encodedParams.Length];
         bytes[0] = 0x01; // modality => Fingerprint (0x01)
         bytes[1] = (byte)subCommand;
-        Array.Copy(options, 0, bytes, 2, options.Length);
+        Array.Copy(encodedParams, 0, bytes, 2, encodedParams.Length);
 
         return sharedSecret.Authenticate(pinUvAuthToken, bytes);
     }
