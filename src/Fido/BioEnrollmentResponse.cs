@@ -12,10 +12,9 @@ public class BioEnrollmentResponse
     private static void ParseCborResponse(byte[] data, out BioEnrollment.Response response)
     {
         var map = CBORObject.DecodeFromBytes(data, CBOREncodeOptions.DefaultCtap2Canonical);
-        var enumerable = map.Entries;
         response = new BioEnrollment.Response();
 
-        foreach (var pair in enumerable)
+        foreach (var pair in map.Entries)
         {
             var key = pair.Key.ToString();
             switch (key)
