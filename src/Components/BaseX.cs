@@ -72,14 +72,14 @@ public static partial class BaseX
         bool hasPlusSlash = s.Any(c => c == '+' || c == '/');
         // Base32 has no 0, 8 or 9, so any of them rules it out. Base64 is only judged valid when
         // one of them appears.
-        bool has89or0 = s.Any(c => "89".Contains(c) || c == '0');
+        bool hasZeroEightOrNine = s.Any(c => "89".Contains(c) || c == '0');
 
         // Base32: solo A-Z e 2-7 senza distinzione di maiuscole (niente 0/1/8/9), niente '+' '/', no '=' nel body cleaned
         var upper = body.ToUpperInvariant();
-        bool isValidBase32 = upper.All(c => "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".Contains(c)) && !has89or0;
+        bool isValidBase32 = upper.All(c => "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567".Contains(c)) && !hasZeroEightOrNine;
 
         // Base64: caratteri AZ az 0-9 + / =
-        bool isValidBase64 = s.All(c => "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/=".Contains(c)) && has89or0;
+        bool isValidBase64 = s.All(c => "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789+/=".Contains(c)) && hasZeroEightOrNine;
 
         // Se ha '+' o '/' -> è quasi sicuramente Base64
         if (hasPlusSlash || !(allLower || allUpper) || (isValidBase64 && !isValidBase32))
