@@ -146,12 +146,12 @@ public class RalnonoOtp
         byte[] reqData;
         {
             var value = (byte)slot;
-            var name1 = Encoding.UTF8.GetBytes(name);
+            var nameBytes = Encoding.UTF8.GetBytes(name);
 
             var index = 0;
-            var data = new byte[1 + name1.Length];
+            var data = new byte[1 + nameBytes.Length];
             data[index++] = value;
-            var span = new Span<byte>(name1);
+            var span = new Span<byte>(nameBytes);
             span.CopyTo(new Span<byte>(data).Slice(index, span.Length));
             index += span.Length;
             reqData = data;
@@ -173,12 +173,11 @@ public class RalnonoOtp
         byte[] reqData;
         {
             var value = (byte)slot;
-            var name1 = data;
 
             var index = 0;
-            var newData = new byte[1 + name1.Length];
+            var newData = new byte[1 + data.Length];
             newData[index++] = value;
-            var span = new Span<byte>(name1);
+            var span = new Span<byte>(data);
             span.CopyTo(new Span<byte>(newData).Slice(index, span.Length));
             index += span.Length;
             reqData = newData;
