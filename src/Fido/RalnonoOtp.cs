@@ -137,8 +137,7 @@ public class RalnonoOtp
         };
 
         bytes.AddRange(BaseX.ToBytesFromBaseX(setting.SecretCodeBaseX));
-        var data = bytes.ToArray();
-        return CreateCommand(Command.SetSetting, data);
+        return CreateCommand(Command.SetSetting, bytes.ToArray());
     }
 
     public static byte[] CreateSetName(int slot, string name)
