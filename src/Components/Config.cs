@@ -19,10 +19,10 @@ public class Config
     public static void Save(string name, string value)
     {
         XmlDocument xmlDocument = new XmlDocument();
-        var xmlnode = xmlDocument.CreateElement("settings");
-        var xmlDimensionNode = xmlDocument.CreateElement(name);
-        xmlDimensionNode.InnerText = value;
-        xmlnode.AppendChild(xmlDimensionNode);
+        var newSettingsNode = xmlDocument.CreateElement("settings");
+        var newNode = xmlDocument.CreateElement(name);
+        newNode.InnerText = value;
+        newSettingsNode.AppendChild(newNode);
 
         try
         {
@@ -30,23 +30,23 @@ public class Config
             {
                 xmlDocument.Load(_filename);
             }
-            var xmlWidthRootNode = xmlDocument.SelectSingleNode("//settings");
-            if (xmlWidthRootNode == null)
+            var settingsNode = xmlDocument.SelectSingleNode("//settings");
+            if (settingsNode == null)
             {
-                xmlDocument.AppendChild(xmlnode);
+                xmlDocument.AppendChild(newSettingsNode);
             }
             else
             {
-                var xmlWidthNode = xmlDocument.SelectSingleNode("//settings/" + name);
-                if (xmlWidthNode == null)
+                var oldNode = xmlDocument.SelectSingleNode("//settings/" + name);
+                if (oldNode == null)
                 {
-                    xmlWidthRootNode.AppendChild(xmlDimensionNode);
+                    settingsNode.AppendChild(newNode);
                 }
                 else
                 {
                     // An unchanged value skips the file write entirely.
-                    if (xmlWidthNode.InnerText == value) return;
-                    xmlWidthRootNode.ReplaceChild(xmlDimensionNode, xmlWidthNode);
+                    if (oldNode.InnerText == value) return;
+                    settingsNode.ReplaceChild(newNode, oldNode);
                 }
             }
             xmlDocument.Save(_filename);
