@@ -105,7 +105,7 @@ public class Ctap2
     public HidHelper? Hid { get; set; }
     public PcscHelper? Pcsc { get; set; }
 
-    private ICtapTransport? Transport => (ICtapTransport?)Hid ?? (ICtapTransport?)Pcsc ?? _transport;
+    private ICtapTransport? Transport => (ICtapTransport?)Hid ?? Pcsc ?? _transport;
 
     private PinProtocol AuthProtocol => PinProtocol == PinProtocol.Two ? PinProtocol.Two : PinProtocol.One;
 
