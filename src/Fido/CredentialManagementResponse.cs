@@ -21,10 +21,9 @@ namespace FidoKeyManager.Fido
             {
                 CBORObject map = CBORObject.DecodeFromBytes(data, CBOREncodeOptions.DefaultCtap2Canonical);
 
-                ICollection<KeyValuePair<CBORObject, CBORObject>> entries = map.Entries;
                 int total = 0;
 
-                foreach (KeyValuePair<CBORObject, CBORObject> pair in entries)
+                foreach (KeyValuePair<CBORObject, CBORObject> pair in map.Entries)
                 {
                     // Integer keys are matched by their text form, so key 1 compares as "1".
                     switch (pair.Key.ToString())
@@ -61,10 +60,9 @@ namespace FidoKeyManager.Fido
             {
                 CBORObject map = CBORObject.DecodeFromBytes(data, CBOREncodeOptions.DefaultCtap2Canonical);
 
-                ICollection<KeyValuePair<CBORObject, CBORObject>> entries = map.Entries;
                 RpInfo rpInfo = new RpInfo();
 
-                foreach (KeyValuePair<CBORObject, CBORObject> pair in entries)
+                foreach (KeyValuePair<CBORObject, CBORObject> pair in map.Entries)
                 {
                     switch (pair.Key.ToString())
                     {
@@ -124,10 +122,9 @@ namespace FidoKeyManager.Fido
             {
                 CBORObject map = CBORObject.DecodeFromBytes(data, CBOREncodeOptions.DefaultCtap2Canonical);
 
-                ICollection<KeyValuePair<CBORObject, CBORObject>> entries = map.Entries;
                 CredentialInfo credentialInfo = new CredentialInfo();
 
-                foreach (KeyValuePair<CBORObject, CBORObject> pair in entries)
+                foreach (KeyValuePair<CBORObject, CBORObject> pair in map.Entries)
                 {
                     switch (pair.Key.ToString())
                     {
