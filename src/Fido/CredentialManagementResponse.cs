@@ -74,9 +74,7 @@ namespace FidoKeyManager.Fido
                                 // return false.
                                 foreach (CBORObject key in rpObj.Keys)
                                 {
-                                    string keyStr = key.AsString();
-
-                                    switch (keyStr)
+                                    switch (key.AsString())
                                     {
                                         case "id":
                                             // Only the surrounding quotes are trimmed, so
@@ -134,9 +132,7 @@ namespace FidoKeyManager.Fido
 
                                 foreach (CBORObject key in userEntity.Keys)
                                 {
-                                    string keyStr = key.AsString();
-
-                                    switch (keyStr)
+                                    switch (key.AsString())
                                     {
                                         case "id":
                                             credentialInfo.userEntity.id = userEntity[key].GetByteString();
@@ -160,9 +156,7 @@ namespace FidoKeyManager.Fido
 
                                 foreach (CBORObject key in publicKeyCredentialDescriptor.Keys)
                                 {
-                                    string keyStr = key.AsString();
-
-                                    switch (keyStr)
+                                    switch (key.AsString())
                                     {
                                         case "id":
                                             credentialInfo.publicKeyCredentialDescriptor.id = publicKeyCredentialDescriptor[key].GetByteString();
@@ -182,9 +176,7 @@ namespace FidoKeyManager.Fido
                                 {
                                     // COSE labels are integers, so keys here are read through
                                     // ToString; AsString would throw on them.
-                                    string keyStr = key.ToString();
-
-                                    switch (keyStr)
+                                    switch (key.ToString())
                                     {
                                         case "1":
                                             // Labels 1, 3, -1, -2 and -3 give the key type,
