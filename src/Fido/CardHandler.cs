@@ -74,9 +74,9 @@ public class CardHandler
         _pcscHelper = null;
     }
 
-    private void CardActionHandler(bool waitPresent)
+    private void CardActionHandler(bool present)
     {
-        RunInParentEvent?.Invoke(waitPresent, _readerName);
+        RunInParentEvent?.Invoke(present, _readerName);
     }
 
     public void Stop()
