@@ -193,12 +193,11 @@ namespace FidoKeyManager.Pki
                 // Info that is already invalid stays invalid. Only a valid entry is remapped.
                 if (IsValid)
                 {
-                    var srn = SerialNumber;
                     // Casting to PSlot? makes FirstOrDefault return null instead of a default
                     // struct when no slot has this serial. The ?? then falls to -1L, which
                     // converts to ulong.MaxValue and marks the login info invalid. Only a token
                     // with the same serial keeps its login info after the slot IDs change.
-                    SlotId = (ulong)((long?)pSlots.Cast<PSlot?>().FirstOrDefault(x => x?.SerialNumber == srn)?.Slot.SlotId ?? -1L);
+                    SlotId = (ulong)((long?)pSlots.Cast<PSlot?>().FirstOrDefault(x => x?.SerialNumber == SerialNumber)?.Slot.SlotId ?? -1L);
                 }
                 return IsValid;
             }
