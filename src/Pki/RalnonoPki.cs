@@ -225,19 +225,19 @@ namespace FidoKeyManager.Pki
                 // be loaded through Pkcs11Interop first. The vendor functions are then taken from
                 // that same module.
                 _pkcs11Library = _factories.Pkcs11LibraryFactory.LoadPkcs11Library(_factories, _dllPath, CommonT.AppType.MultiThreaded);
-                FreeLibrarySafeHandle Module = PInvoke.GetModuleHandle(_dllPath);
-                if (Module == null || Module.IsInvalid)
+                FreeLibrarySafeHandle module = PInvoke.GetModuleHandle(_dllPath);
+                if (module == null || module.IsInvalid)
                     throw new InvalidOperationException($"Module not found: {_dllPath}");
 
                 // If any one vendor function is missing, the whole library is reported as
                 // DllNotFound and marked not ready.
-                _setLabel = GetFunctionFromModule<C_RALNONO_SetTokenLabelDelegate>(Module, "C_RALNONO_SetTokenLabel");
-                _unblockUserPin = GetFunctionFromModule<C_RALNONO_UnblockUserPinDelegate>(Module, "C_RALNONO_UnblockUserPIN");
-                _initToken = GetFunctionFromModule<C_RALNONO_InitTokenDelegate>(Module, "C_RALNONO_InitToken");
+                _setLabel = GetFunctionFromModule<C_RALNONO_SetTokenLabelDelegate>(module, "C_RALNONO_SetTokenLabel");
+                _unblockUserPin = GetFunctionFromModule<C_RALNONO_UnblockUserPinDelegate>(module, "C_RALNONO_UnblockUserPIN");
+                _initToken = GetFunctionFromModule<C_RALNONO_InitTokenDelegate>(module, "C_RALNONO_InitToken");
                 // Calling C_GetTokenInfo through a raw delegate lets GetTokenInfo read the
                 // structure even when the call returns CKR_TOKEN_NOT_RECOGNIZED.
-                _getTokenInfo = GetFunctionFromModule<C_GetTokenInfoDelegate>(Module, "C_GetTokenInfo");
-                _getSerialNumber = GetFunctionFromModule<C_RALNONO_GetSerialNumberDelegate>(Module, "C_RALNONO_GetSerialNumber");
+                _getTokenInfo = GetFunctionFromModule<C_GetTokenInfoDelegate>(module, "C_GetTokenInfo");
+                _getSerialNumber = GetFunctionFromModule<C_RALNONO_GetSerialNumberDelegate>(module, "C_RALNONO_GetSerialNumber");
             }
             catch (Exception)
             {
