@@ -803,21 +803,21 @@ namespace FidoKeyManager.Pki
             }
 
             // Attempt to install root
-            var store2 = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            var writableStore = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
             try
             {
-                store2.Open(OpenFlags.ReadWrite);
+                writableStore.Open(OpenFlags.ReadWrite);
                 // Adding to the current user's Root store makes Windows ask the user to confirm.
                 // If the user refuses or anything else fails, the error is ignored.
-                Utils.BringToFront(() => store2.Add(rootCert));
-                store2.Close();
+                Utils.BringToFront(() => writableStore.Add(rootCert));
+                writableStore.Close();
             }
             catch (Exception)
             {
             }
             finally
             {
-                store2?.Dispose();
+                writableStore?.Dispose();
             }
         }
 
