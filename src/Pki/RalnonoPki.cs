@@ -316,9 +316,7 @@ namespace FidoKeyManager.Pki
                 return false;
             byte[] bytesSoPin = Encoding.UTF8.GetBytes(soPin);
             byte[] bytesNewUserPin = Encoding.UTF8.GetBytes(newUserPin);
-            uint bytesSoPinLength = (uint)bytesSoPin.Length;
-            uint bytesNewUserPinLength = (uint)bytesNewUserPin.Length;
-            SetLastError(_unblockUserPin(_nativeSessionHandle, bytesSoPin, bytesSoPinLength, bytesNewUserPin, bytesNewUserPinLength));
+            SetLastError(_unblockUserPin(_nativeSessionHandle, bytesSoPin, (uint)bytesSoPin.Length, bytesNewUserPin, (uint)bytesNewUserPin.Length));
             return LastError == RalnonoPkiError.None;
         }
 
