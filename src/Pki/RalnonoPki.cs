@@ -1180,8 +1180,7 @@ namespace FidoKeyManager.Pki
             {
                 // Clearing the cache forces EnumerateTokens to rebuild it with the new slot IDs.
                 _slots = new List<PSlot>();
-                var slot = EnumerateTokens();
-                _loginInfo.UpdateSlotId(slot); // deinit, init will change the slot id absolutely randomly
+                _loginInfo.UpdateSlotId(EnumerateTokens()); // deinit, init will change the slot id absolutely randomly
             }
         }
 
