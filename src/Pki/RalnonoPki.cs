@@ -343,7 +343,7 @@ namespace FidoKeyManager.Pki
         }
 
         public static bool InitBlankToken(Pkcs11.ISlot slot, string tokenLabelIn, string userPinIn, string soPinIn, bool appendSerialNumber, uint retryCount,
-            uint soPinMinLen, uint soPINMaxLen, uint userPinMinLen, uint userPinMaxLen, uint maxSecretKey, string? currentSoPinIn = null)
+            uint soPinMinLen, uint soPinMaxLen, uint userPinMinLen, uint userPinMaxLen, uint maxSecretKey, string? currentSoPinIn = null)
         {
             if (_initToken is null)
             {
@@ -387,7 +387,7 @@ namespace FidoKeyManager.Pki
                     tokenInfo.CurrentSOPINLen = (uint)(currentSoPinIn?.Length ?? 0);
                 }
                 tokenInfo.SOPINMinLen= soPinMinLen;
-                tokenInfo.SOPINMaxLen= soPINMaxLen;
+                tokenInfo.SOPINMaxLen= soPinMaxLen;
                 tokenInfo.UserPINMinLen = userPinMinLen;
                 tokenInfo.UserPINMaxLen = userPinMaxLen;
                 tokenInfo.MaxSecretKey = maxSecretKey;
