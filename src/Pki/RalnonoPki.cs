@@ -601,14 +601,14 @@ namespace FidoKeyManager.Pki
             var certList = new List<CertInfo>();
             if (!SessionOpened)
                 return certList;
-            using var templateChain = new DisposableList<Pkcs11.IObjectAttribute>
+            using var templateCert = new DisposableList<Pkcs11.IObjectAttribute>
             {
                 Session.Factories.ObjectAttributeFactory.Create(CommonT.CKA.CKA_CLASS, CommonT.CKO.CKO_CERTIFICATE)
             };
             try
             {
                 LastError = RalnonoPkiError.None;
-                var certObjs = Session.FindAllObjects(templateChain);
+                var certObjs = Session.FindAllObjects(templateCert);
                 foreach (var certObj in certObjs)
                 {
                     // Retrieve CKA_ID
@@ -1105,14 +1105,14 @@ namespace FidoKeyManager.Pki
             if (!SessionOpened || !_authenticated)
                 return false;
             LastError = RalnonoPkiError.None;
-            using var templateChain = new DisposableList<Pkcs11.IObjectAttribute>
+            using var templateCert = new DisposableList<Pkcs11.IObjectAttribute>
             {
                 Session.Factories.ObjectAttributeFactory.Create(CommonT.CKA.CKA_CLASS, CommonT.CKO.CKO_CERTIFICATE),
                 Session.Factories.ObjectAttributeFactory.Create(CommonT.CKA.CKA_ID, ckaId)
             };
             try
             {
-                var certificateObjectList = Session.FindAllObjects(templateChain);
+                var certificateObjectList = Session.FindAllObjects(templateCert);
                 // If the token search throws, this line is not reached and the store copy is kept.
                 // Otherwise the store copy is removed before the token objects are destroyed.
                 RemoveCertificateFromStore(ckaId);
