@@ -57,7 +57,7 @@ public class PkiItem : BaseClassPropertyChanged
     /// Reads every token field in one pass. Without token info the slot is still kept, the lengths
     /// are 0, the strings are empty and IsValid is false, so check IsValid before using the rest.
     /// </summary>
-    private static (ISlot, ulong, ulong, string, string, string, string, bool) SetValues(ISlot slot)
+    private static (ISlot, ulong, ulong, string, string, string, string, bool) ReadValues(ISlot slot)
     {
         ulong minPinLen = 0;
         ulong maxPinLen = 0;
@@ -83,13 +83,13 @@ public class PkiItem : BaseClassPropertyChanged
     }
 
     /// <summary>
-    /// The constructor and Update assign the same fields from SetValues. Keep the two in step when
+    /// The constructor and Update assign the same fields from ReadValues. Keep the two in step when
     /// adding a field.
     /// </summary>
     public PkiItem(ISlot slot)
     {
-        var (slot1, minPinLen, maxPinLen, label, firmware, serialNumber, model, isValid) = SetValues(slot);
-        Slot = slot1;
+        var (sourceSlot, minPinLen, maxPinLen, label, firmware, serialNumber, model, isValid) = ReadValues(slot);
+        Slot = sourceSlot;
         MinPinLen = minPinLen;
         MaxPinLen = maxPinLen;
         Label = label;
@@ -105,8 +105,8 @@ public class PkiItem : BaseClassPropertyChanged
     /// </summary>
     public void Update(ISlot slot)
     {
-        var (slot1, minPinLen, maxPinLen, label, firmware, serialNumber, model, isValid) = SetValues(slot);
-        Slot = slot1;
+        var (sourceSlot, minPinLen, maxPinLen, label, firmware, serialNumber, model, isValid) = ReadValues(slot);
+        Slot = sourceSlot;
         MinPinLen = minPinLen;
         MaxPinLen = maxPinLen;
         Label = label;
