@@ -16,7 +16,7 @@ public class NavItem : BaseClassPropertyChanged
     public NavItem(Pages page, DpiResourceString header, Func<object> createView, DpiResourceString title)
     {
         Page = page;
-        SetContent = () => header.Value;
+        GetContent = () => header.Value;
         IconKind = page.ToString();
         _createView = createView;
         Title = title;
@@ -33,9 +33,9 @@ public class NavItem : BaseClassPropertyChanged
     /// Called on every read of Content, not once, so the text can change later; call UpdateContent
     /// afterwards so bindings read it again.
     /// </summary>
-    public required Func<string> SetContent;
+    public required Func<string> GetContent;
 
-    public string Content => SetContent.Invoke();
+    public string Content => GetContent.Invoke();
 
     public void UpdateContent()
     {
