@@ -565,7 +565,7 @@ public partial class MainViewModel : BaseClassPropertyChanged
             _pcscMonitor.Start();
             // These filter values must match the HidHelper.IsValidDevice check in
             // MonitorUSBDevice. Otherwise hot-plugged and enumerated keys would disagree.
-            _hid.HID_EnumerateDevices(0x072F, 0, 0xF1D0, 1, out var fidoDevices);
+            _hid.HID_EnumerateDevices(_vid, _fidoPid, _usagePage, _usage, out var fidoDevices);
             foreach (var devPath in fidoDevices)
             {
                 AddDevice(devPath);
@@ -621,7 +621,7 @@ public partial class MainViewModel : BaseClassPropertyChanged
             {
                 // add
                 await Task.Delay(100); //wait some time to ensure it's ready
-                if (HidHelper.IsValidDevice(0x072F, 0, 0xF1D0, 1, devicePath))
+                if (HidHelper.IsValidDevice(_vid, _fidoPid, _usagePage, _usage, devicePath))
                 {
                     // A device is added only when CheckReinsertDevice returns false for its path.
                     if (!CheckReinsertDevice(devicePath))

@@ -21,7 +21,7 @@ namespace FidoKeyManager.ViewModels
         private const ushort _vid = 0x072F;
         private const ushort _fidoPid = 0x00;
         private const ushort _usagePage = 0xF1D0;
-        private const ushort _page = 0x01;
+        private const ushort _usage = 0x01;
         private readonly AuthenToken _authenToken;
         private readonly HidHelper _hid;
         private readonly Ctap2 _ctap2;
