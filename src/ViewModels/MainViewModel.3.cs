@@ -137,17 +137,17 @@ namespace FidoKeyManager.ViewModels
         private WIN32_ERROR RunPcsc(Func<WIN32_ERROR> action, string readerName)
         {
             WIN32_ERROR lastError = WIN32_ERROR.ERROR_GEN_FAILURE;
-            using PcscHelper hid = new PcscHelper(WaitUserTouchAction);
-            if (hid.ConnectApdu(pcscName: readerName) == 0)
+            using PcscHelper pcsc = new PcscHelper(WaitUserTouchAction);
+            if (pcsc.ConnectApdu(pcscName: readerName) == 0)
             {
-                if (hid.SendCmdSelect() == WIN32_ERROR.NO_ERROR)
+                if (pcsc.SendCmdSelect() == WIN32_ERROR.NO_ERROR)
                 {
-                    _ctap2.Pcsc = hid;
+                    _ctap2.Pcsc = pcsc;
                     lastError = action();
                     _ctap2.Pcsc = null;
-                    hid.SendCmdDeselect();
+                    pcsc.SendCmdDeselect();
                 }
-                hid.Disconnect(0);
+                pcsc.Disconnect(0);
             }
             return lastError;
         }
