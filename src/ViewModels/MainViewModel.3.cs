@@ -116,7 +116,7 @@ namespace FidoKeyManager.ViewModels
         /// closing, so later commands cannot reach a closed handle. An open failure is returned
         /// without running the action.
         /// </summary>
-        private Windows.Win32.Foundation.WIN32_ERROR RunHid(Func<Windows.Win32.Foundation.WIN32_ERROR> action, string devicePath)
+        private WIN32_ERROR RunHid(Func<WIN32_ERROR> action, string devicePath)
         {
             WIN32_ERROR lastError = _hid.HID_Open(devicePath);
             if (lastError == WIN32_ERROR.NO_ERROR)
