@@ -227,11 +227,11 @@ namespace FidoKeyManager.ViewModels
                         {
                             // 0xFF means no model number, so the ATS check is skipped. The CTAP
                             // channel is initialised again after the check.
-                            byte i = GetModelNo(item.Model);
-                            if (i != (byte)0xFF)
+                            byte modelNo = GetModelNo(item.Model);
+                            if (modelNo != 0xFF)
                             {
                                 Task.Delay(200).Wait();
-                                _ = _ctap2.CheckAndFixAFD0XAts(i);
+                                _ = _ctap2.CheckAndFixAFD0XAts(modelNo);
                                 _ = InitDevice();
                             }
                         }
