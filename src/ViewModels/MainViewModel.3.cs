@@ -420,7 +420,7 @@ namespace FidoKeyManager.ViewModels
             bool otp = false;
             bool pki = false;
             string serialNumber = "";
-            var protocal = PinProtocol.One;
+            var pinProtocol = PinProtocol.One;
 
             lastError = InitDevice();
             if (lastError == WIN32_ERROR.NO_ERROR)
@@ -429,7 +429,7 @@ namespace FidoKeyManager.ViewModels
                 lastError = _ctap2.AuthenticatorGetInfo(out Ctap2.Info info);
                 if (lastError == WIN32_ERROR.NO_ERROR)
                 {
-                    protocal = _ctap2.PinProtocol;
+                    pinProtocol = _ctap2.PinProtocol;
                     if (info.aaguid != null)
                     {
                         aaguid = info.aaguid;
@@ -472,7 +472,7 @@ namespace FidoKeyManager.ViewModels
 
                     // Retry count and minimum PIN length are only read when a PIN protocol exists.
                     // A reported minimum of 0 keeps the default of 4.
-                    if (protocal != PinProtocol.Zero)
+                    if (pinProtocol != PinProtocol.Zero)
                     {
                         _ = GetRetries(out pinRetryCounter);
 
@@ -505,7 +505,7 @@ namespace FidoKeyManager.ViewModels
             {
                 lastError = WIN32_ERROR.ERROR_UNKNOWN_PRODUCT;
             }
-            deviceItem = new DeviceItem(model, name, devicePath, firmware, firmwareTHD89, firmwareTHM36, aaguid, versions, supportClientPin, credMgmt, bioEnroll, credMgmtPreview, pinRetryCounter, minPinLength, cid, protocal, otp, pki, serialNumber);
+            deviceItem = new DeviceItem(model, name, devicePath, firmware, firmwareTHD89, firmwareTHM36, aaguid, versions, supportClientPin, credMgmt, bioEnroll, credMgmtPreview, pinRetryCounter, minPinLength, cid, pinProtocol, otp, pki, serialNumber);
             return lastError;
         }
 
