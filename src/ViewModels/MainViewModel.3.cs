@@ -490,12 +490,12 @@ namespace FidoKeyManager.ViewModels
                     firmwareTHD89 = VersionUtils.ExtractVersion(firmwareVersion);
                     firmwareTHM36 = VersionUtils.ExtractVersion(firmwareVersionB);
                     model = GetDeviceModel(aaguid, firmwareTHD89);
-                    _ = _ralnonoDevices.TryGetValue(model, out DeviceProperties? itr);
-                    pki = itr?.HasPki(firmwareTHD89) ?? false;
-                    otp = itr?.HasOtp(firmwareTHD89) ?? false;
+                    _ = _ralnonoDevices.TryGetValue(model, out DeviceProperties? properties);
+                    pki = properties?.HasPki(firmwareTHD89) ?? false;
+                    otp = properties?.HasOtp(firmwareTHD89) ?? false;
                     // A model missing from _ralnonoDevices leaves the name as the AAGUID, which
                     // the check below turns into ERROR_UNKNOWN_PRODUCT.
-                    name = itr?.Name ?? aaguid;
+                    name = properties?.Name ?? aaguid;
                 }
             }
 
