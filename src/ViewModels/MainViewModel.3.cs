@@ -454,8 +454,8 @@ namespace FidoKeyManager.ViewModels
                     // Fingerprint support is decided by the reported modality being 1.
                     if (info.options.TryGetValue("bioEnroll", out value))
                     {
-                        _ = _ctap2.BioEnrollmentGetModality(out uint m);
-                        bioEnroll = m == 1;
+                        _ = _ctap2.BioEnrollmentGetModality(out uint modality);
+                        bioEnroll = modality == 1;
                     }
 
                     // credMgmt takes precedence. credentialMgmtPreview is read, and the preview
