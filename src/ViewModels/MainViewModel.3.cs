@@ -485,10 +485,10 @@ namespace FidoKeyManager.ViewModels
                     _ = _ctap2.GetSerialNumber(out serialNumber);
                     serialNumber = serialNumber == "" ? "-" : serialNumber;
 
-                    _ = _ctap2.GetInternalFirmwareVersion(out string? firmwareVersion, Ctap2.Mcu.Thd89);
-                    _ = _ctap2.GetInternalFirmwareVersion(out string? firmwareVersionB, Ctap2.Mcu.Thm36);
-                    firmwareTHD89 = VersionUtils.ExtractVersion(firmwareVersion);
-                    firmwareTHM36 = VersionUtils.ExtractVersion(firmwareVersionB);
+                    _ = _ctap2.GetInternalFirmwareVersion(out string? versionThd89, Ctap2.Mcu.Thd89);
+                    _ = _ctap2.GetInternalFirmwareVersion(out string? versionThm36, Ctap2.Mcu.Thm36);
+                    firmwareTHD89 = VersionUtils.ExtractVersion(versionThd89);
+                    firmwareTHM36 = VersionUtils.ExtractVersion(versionThm36);
                     model = GetDeviceModel(aaguid, firmwareTHD89);
                     _ = _ralnonoDevices.TryGetValue(model, out DeviceProperties? properties);
                     pki = properties?.HasPki(firmwareTHD89) ?? false;
