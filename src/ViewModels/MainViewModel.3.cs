@@ -555,13 +555,13 @@ namespace FidoKeyManager.ViewModels
                 {
                     _ = GetCredsMetaData(token, sharedSecret);
                     WIN32_ERROR lastError = _ctap2.CredentialManagementEnumerateRps(token, sharedSecret, out List<RpInfo> rps, ref totalRps);
-                    foreach (var p in rps)
+                    foreach (var rp in rps)
                     {
                         int totalCreds = 0;
-                        lastError = _ctap2.CredentialManagementEnumerateCredentials(token, sharedSecret, p.idHash, out List<CredentialInfo> creds, ref totalCreds);
-                        foreach (CredentialInfo u in creds)
+                        lastError = _ctap2.CredentialManagementEnumerateCredentials(token, sharedSecret, rp.idHash, out List<CredentialInfo> creds, ref totalCreds);
+                        foreach (CredentialInfo cred in creds)
                         {
-                            var item = new RpItem(p, u);
+                            var item = new RpItem(rp, cred);
                             // Credentials with a blank name are shown by their ID.
                             if (item.Name.Trim() == "")
                                 item.Name = item.Id;
