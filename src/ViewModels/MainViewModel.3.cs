@@ -265,15 +265,15 @@ namespace FidoKeyManager.ViewModels
             lock (_deviceListLock)
             {
 
-                DeviceItem? d = DeviceList.FirstOrDefault(item => item.DevicePath == devicePath);
-                if (d != null)
+                DeviceItem? device = DeviceList.FirstOrDefault(item => item.DevicePath == devicePath);
+                if (device != null)
                 {
-                    _ = DeviceList.Remove(d);
-                    if (IsFidoSelected && d == _savedDeviceItem && !IndependantMainPage)
+                    _ = DeviceList.Remove(device);
+                    if (IsFidoSelected && device == _savedDeviceItem && !IndependantMainPage)
                     {
                         RunTask(() => CurrentPage = NavItem.Pages.Home);
                     }
-                    if (SelectedDeviceItem == d)
+                    if (SelectedDeviceItem == device)
                     {
                         reselect = true;
                         next = DeviceList.Count > 0 ? DeviceList[0] : null;
