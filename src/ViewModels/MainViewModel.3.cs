@@ -338,10 +338,10 @@ namespace FidoKeyManager.ViewModels
             retries = 0;
             if (_ctap2.PinProtocol != PinProtocol.Zero)
             {
-                lastError = _ctap2.PinGetPinRetries(out PinResponse.PinRetries responsePR);
+                lastError = _ctap2.PinGetPinRetries(out PinResponse.PinRetries pinRetries);
                 if (lastError == WIN32_ERROR.NO_ERROR)
                 {
-                    retries = responsePR.retries;
+                    retries = pinRetries.retries;
                 }
             }
             return lastError;
