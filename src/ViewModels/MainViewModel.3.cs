@@ -176,7 +176,7 @@ namespace FidoKeyManager.ViewModels
         {
             RunTask(() =>
             {
-                _enumeratePkiListTask.Start(TimeSpan.Zero, new Func<Task>(() =>
+                _enumeratePkiListTask.Start(TimeSpan.Zero, () =>
                 {
                     RunTask(() =>
                     {
@@ -186,7 +186,7 @@ namespace FidoKeyManager.ViewModels
                         }
                     });
                     return Task.CompletedTask;
-                }));
+                });
                 if (present)
                 {
                     if (!ReinsertNeeded || !CheckReinsertDevice(readerName))
