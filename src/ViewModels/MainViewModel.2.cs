@@ -424,7 +424,7 @@ public partial class MainViewModel : BaseClassPropertyChanged
     {
         // Bindings never see a null device. With nothing selected, this placeholder reports every
         // feature as false, so feature-dependent nav items hide.
-        return item ?? new DeviceItem(DeviceType.Unknown, "", "", "", "", "", "", "", false, false, false, false, 0, 4u,
+        return item ?? new DeviceItem(DeviceType.Unknown, "", "", "", "", "", "", "", false, false, false, false, 0, _pinLengthMin,
             0u, PinProtocol.None, false, false, "-");
     }
 

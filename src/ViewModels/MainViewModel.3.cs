@@ -415,7 +415,7 @@ namespace FidoKeyManager.ViewModels
             bool bioEnroll = false;
             bool credMgmtPreview = false;
             int pinRetryCounter = 0;
-            uint minPinLength = 4;
+            uint minPinLength = _pinLengthMin;
             uint cid = 0;
             bool otp = false;
             bool pki = false;
