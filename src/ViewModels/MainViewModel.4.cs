@@ -19,8 +19,6 @@ namespace FidoKeyManager.ViewModels
         {
             get
             {
-                // Reading this while the add page is selected starts a new enrollment, so each
-                // read has that side effect; outside that page a read only resets progress to 0.
                 return SelectedKeySlotNavItem?.Page == NavItem.Pages.KeySlotDelete;
             }
         }
@@ -99,36 +97,23 @@ namespace FidoKeyManager.ViewModels
         public RelayCommand<object>? CredMgmtDeleteCancelButtonCommand => _credMgmtDeleteCancelButtonCommand ??= new RelayCommand<object>(
             param =>
             {
-                // Only an existing fingerprint or no user activity stops the capture loop. Every
-                // other sample status, including bad samples, maps to NO_ERROR, so capturing goes
-                // on.
                 ToLastPage();
             }
          );
 
-        /// <summary>
-        /// The timeout code sends the final navigation to Home instead of back to the list.
-        /// </summary>
         public string AuthOtpAdminKey
         {
             get { return _authOtpAdminKey; }
             set
             {
-                // An error that follows a user abort shows no message. The abort already navigated
-                // away.
                 _authOtpAdminKey = value;
                 _otpPinInputDone = CheckOtpAdminKeyInputDone();
                 OnPropertyChanged();
             }
         }
 
-        /// <summary>
-        /// The 300 ms pause lets the last progress and feedback be seen before leaving. The flag
-        /// makes the main page reload the list.
-        /// </summary>
         void ClearOtpAdminKey()
         {
-            // This is cleared on every path: success, error and abort.
             AuthOtpAdminKey = "";
         }
 
@@ -137,14 +122,8 @@ namespace FidoKeyManager.ViewModels
             return AuthOtpAdminKey.Length == 32;
         }
 
-        /// <summary>
-        /// A FIDO device type is cancelled with the generic cancel command. Other device types use
-        /// the bio-enrollment cancel.
-        /// </summary>
         public static bool ValidateOtpKeyValue(ref string pin)
         {
-            // Enrollment is aborted before the result task is disposed, so no new feedback is
-            // queued on a disposed task.
             if (!string.IsNullOrEmpty(pin))
             {
                 if (pin.Length != pin.Trim().Length || !Utils.IsHex(pin) || pin.Length > 32)
@@ -165,21 +144,13 @@ namespace FidoKeyManager.ViewModels
         public RelayCommand<object>? FactoryResetBackButtonCommand => _factoryResetBackButtonComman ??= new RelayCommand<object>(
             _ =>
             {
-                // On OK, the current device path is recorded for reinsertion before the page
-                // changes. Cancel returns to the previous page.
                 ToLastPage();
             }
         );
 
-        /// <summary>
-        /// Reading this while the auth page is selected clears select-all and marks the list for
-        /// reload on the next visit to the main page.
-        /// </summary>
         public RelayCommand<object>? PocketKeyResetResetButtonCommand => _pocketKeyResetResetButtonCommand ??= new RelayCommand<object>(
             param =>
             {
-                // Handlers are attached per added item and detached per removed item. This lets
-                // checkbox changes drive the select-all state.
                 MessageBox(
                     Resources.FactoryReset,
                     Resources.AllDataAndCredentialsOnThisKeyWillBeCleared, //All data and credentials on this key will be cleared.
@@ -189,15 +160,11 @@ namespace FidoKeyManager.ViewModels
                     result: false,
                     callback: result =>
                     {
-                        // Only the last character is removed per call, and false reports that the
-                        // text changed. For example, with a 15-character limit, a 16-character
-                        // name is cut to 15.
+                        // On OK, the current device path is recorded for reinsertion before the
+                        // page changes. Cancel returns to the previous page.
                         if (result)
                         {
-                            // The new name is sent with the selected template's id. The local item
-                            // is renamed only after the device accepts it.
                             ToTargetPage();
-                            // Rename requires a non-empty name.
                             SetReinsertDevicePath(CurrentDevicePath);
                         }
                         else
@@ -271,6 +238,8 @@ namespace FidoKeyManager.ViewModels
 
         void DeinitFingerprint()
         {
+            // Enrollment is aborted before the result task is disposed, so no new feedback is
+            // queued on a disposed task.
             AbortFpEnrollment();
             _enrollmentResultTask.Dispose();
         }
@@ -359,6 +328,8 @@ namespace FidoKeyManager.ViewModels
 
         WIN32_ERROR GetEnrollFpErrorCode()
         {
+            // Only an existing fingerprint or no user activity stops the capture loop. Every other
+            // sample status, including bad samples, maps to NO_ERROR, so capturing goes on.
             switch (_enrollmentResponse.lastEnrollSampleStatus)
             {
                 case LastEnrollSampleStatus.CTAP2_ENROLL_FEEDBACK_FP_EXISTS:
@@ -437,10 +408,14 @@ namespace FidoKeyManager.ViewModels
                 }, CurrentDevicePath);
                 if (err != WIN32_ERROR.NO_ERROR)
                 {
+                    // The timeout code sends the final navigation to Home instead of back to the
+                    // list.
                     if (err == WIN32_ERROR.ERROR_TIMEOUT)
                     {
                         SetTargetPage(NavItem.Pages.Home);
                     }
+                    // An error that follows a user abort shows no message. The abort already
+                    // navigated away.
                     if (!_enrollmentAborted)
                     {
                         OnEnrollmentError();
@@ -448,10 +423,13 @@ namespace FidoKeyManager.ViewModels
                 }
                 else if (_remainingFpSamples == 0)
                 {
+                    // The 300 ms pause lets the last progress and feedback be seen before
+                    // leaving. The flag makes the main page reload the list.
                     _needUpdateFpList = true;
                     await Task.Delay(TimeSpan.FromMilliseconds(300));
                     ToTargetPage();
                 }
+                // This is cleared on every path: success, error and abort.
                 FingerprintEnrollmentStarted = false;
             });
         }
@@ -477,6 +455,10 @@ namespace FidoKeyManager.ViewModels
             );
         }
 
+        /// <summary>
+        /// A USB device is cancelled with the generic cancel command. Other device types use the
+        /// bio-enrollment cancel.
+        /// </summary>
         void AbortFpEnrollment()
         {
             if (_enrollmentAborted)
@@ -514,6 +496,8 @@ namespace FidoKeyManager.ViewModels
 
         private void FpList_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            // Handlers are attached per added item and detached per removed item. This lets
+            // checkbox changes drive the select-all state.
             switch (e.Action)
             {
                 case NotifyCollectionChangedAction.Add:
@@ -703,6 +687,10 @@ namespace FidoKeyManager.ViewModels
             }
         }
 
+        /// <summary>
+        /// Reading this while the auth page is selected clears select-all and marks the list for
+        /// reload on the next visit to the main page.
+        /// </summary>
         public bool FingerprintAuthVisibility
         {
             get
@@ -752,6 +740,8 @@ namespace FidoKeyManager.ViewModels
         {
             get
             {
+                // Reading this while the add page is selected starts a new enrollment, so each
+                // read has that side effect; outside that page a read only resets progress to 0.
                 bool visible = SelectedFingerprintNavItem?.Page == NavItem.Pages.FingerprintAdd;
                 if (visible)
                 {
@@ -819,6 +809,8 @@ namespace FidoKeyManager.ViewModels
 
         public bool ValidateTemplateFriendlyNameValue(ref string text)
         {
+            // Only the last character is removed per call, and false reports that the text changed.
+            // For example, with a 15-character limit, a 16-character name is cut to 15.
             if (!string.IsNullOrEmpty(text) && text.Length > _maxTemplateFriendlyName)
             {
                 text = text[..^1];
@@ -883,6 +875,8 @@ namespace FidoKeyManager.ViewModels
             RunTask(() =>
             {
                 Busy = true;
+                // The new name is sent with the selected template's id. The local item is renamed
+                // only after the device accepts it.
                 WIN32_ERROR err = RunDevice(() =>
                 {
                     byte[] token = _authenToken.GetToken();
@@ -929,6 +923,7 @@ namespace FidoKeyManager.ViewModels
             FingerprintEditHandler,
             _ =>
             {
+                // Rename requires a non-empty name.
                 return TemplateFriendlyName.Length > 0;
             }
         );
