@@ -122,20 +122,20 @@ namespace FidoKeyManager.ViewModels
             return AuthOtpAdminKey.Length == 32;
         }
 
-        public static bool ValidateOtpKeyValue(ref string pin)
+        public static bool ValidateOtpKeyValue(ref string key)
         {
-            if (!string.IsNullOrEmpty(pin))
+            if (!string.IsNullOrEmpty(key))
             {
-                if (pin.Length != pin.Trim().Length || !Utils.IsHex(pin) || pin.Length > 32)
+                if (key.Length != key.Trim().Length || !Utils.IsHex(key) || key.Length > 32)
                 {
-                    pin = pin[..^1];
+                    key = key[..^1];
                     return false;
                 }
             }
-            string new_pin = pin.ToUpper();
-            if (new_pin != pin)
+            string upperKey = key.ToUpper();
+            if (upperKey != key)
             {
-                pin = new_pin;
+                key = upperKey;
                 return false;
             }
             return true;
