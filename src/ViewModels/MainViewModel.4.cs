@@ -478,7 +478,6 @@ namespace FidoKeyManager.ViewModels
 
         WIN32_ERROR DeleteFpItem(FpItem fpItem)
         {
-            WIN32_ERROR err;
             byte[] token = _authenToken.GetToken();
             SharedSecret sharedSecret = _authenToken.GetSharedSecret();
             if (token.Length == 0 || sharedSecret == null)
@@ -490,8 +489,7 @@ namespace FidoKeyManager.ViewModels
                 templateId = fpItem.TemplateId,
                 templateFriendlyName = fpItem.TemplateFriendlyName
             };
-            err = _ctap2.BioEnrollmentRemoveEnrollment(token, sharedSecret, templateInfo);
-            return err;
+            return _ctap2.BioEnrollmentRemoveEnrollment(token, sharedSecret, templateInfo);
         }
 
         private void FpList_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
