@@ -205,7 +205,7 @@ namespace FidoKeyManager.ViewModels
             {
                 // Valid length is minLen through 63 characters. The resource text is split on '_'
                 // and three parts are indexed, so it must contain at least two underscores.
-                if (AuthPin.Length < minLen || AuthPin.Length > 63)
+                if (AuthPin.Length < minLen || AuthPin.Length > _pinLengthMax)
                 {
                     string[] pinText = Properties.Resources.PINLengthMustBe_To_Characters.Split('_');
                     outMessage = Components.Utils.JoinWords([pinText[0], minLen.ToString(), pinText[1], _pinLengthMax.ToString(), pinText[2]]);
@@ -238,7 +238,7 @@ namespace FidoKeyManager.ViewModels
 
             WIN32_ERROR ret;
             // Both entries are length-checked before they are compared with each other.
-            if (NewPin.Length < minLen || NewPin.Length > 63 || ConfirmPin.Length < minLen || ConfirmPin.Length > 63)
+            if (NewPin.Length < minLen || NewPin.Length > _pinLengthMax || ConfirmPin.Length < minLen || ConfirmPin.Length > _pinLengthMax)
             {
                 string[] pinText = Properties.Resources.PINLengthMustBe_To_Characters.Split('_');
                 outMessage = Components.Utils.JoinWords([pinText[0], minLen.ToString(), pinText[1], _pinLengthMax.ToString(), pinText[2]]);
