@@ -607,7 +607,7 @@ namespace FidoKeyManager.ViewModels
             lock (_pkiListLock)
             {
                 // serial numbers in the new list
-                HashSet<string> newPkiSerialNumbers = new(list.Select(x => (string)x.SerialNumber));
+                HashSet<string> newPkiSerialNumbers = new(list.Select(x => x.SerialNumber));
                 // remove missing tokens
                 for (int i = PkiList.Count - 1; i >= 0; i--)
                 {
@@ -621,7 +621,7 @@ namespace FidoKeyManager.ViewModels
                 RefreshPkiList(list);
 
                 // serial numbers in the current list
-                HashSet<string> oldPkiSerialNumbers = new(PkiList.Select(x => (string)x.SerialNumber));
+                HashSet<string> oldPkiSerialNumbers = new(PkiList.Select(x => x.SerialNumber));
                 // add new
                 foreach (var t in list)
                 {
