@@ -144,8 +144,8 @@ namespace FidoKeyManager.ViewModels
 
             if (SelectedPkiItem != null)
             {
-                minPinLen = (ulong)SelectedPkiItem.MinPinLen;
-                maxPinLen = (ulong)SelectedPkiItem.MaxPinLen;
+                minPinLen = SelectedPkiItem.MinPinLen;
+                maxPinLen = SelectedPkiItem.MaxPinLen;
             }
 
             // With no selected token, both bounds stay 0, so only an empty PIN passes.
@@ -169,8 +169,8 @@ namespace FidoKeyManager.ViewModels
 
             if (SelectedPkiItem != null)
             {
-                minPinLen = (ulong)SelectedPkiItem.MinPinLen;
-                maxPinLen = (ulong)SelectedPkiItem.MaxPinLen;
+                minPinLen = SelectedPkiItem.MinPinLen;
+                maxPinLen = SelectedPkiItem.MaxPinLen;
             }
 
             // Both entries are length-checked before they are compared, so a length message takes
