@@ -402,24 +402,24 @@ namespace FidoKeyManager.ViewModels
 
             foreach (string name in pkiNames)
             {
-                byte[] atrName = [];
+                byte[] atr = [];
                 byte[] atrMask = [];
                 var regKeys = PkiRegistry.ReadAllValues(name);
 
                 regKeys.TryGetValue("ATR", out var atrObj);
-                if (atrObj is byte[] atrName123)
-                    atrName = atrName123;
+                if (atrObj is byte[] atrBytes)
+                    atr = atrBytes;
 
                 regKeys.TryGetValue("ATRMask", out var atrMaskObj);
-                if (atrMaskObj is byte[] atrMask123)
-                    atrMask = atrMask123;
+                if (atrMaskObj is byte[] atrMaskBytes)
+                    atrMask = atrMaskBytes;
 
                 // A registry entry without both an ATR and a mask is skipped, so every stored pair
                 // can be compared byte by byte.
-                if (atrName.Length != 0 && atrMask.Length != 0)
+                if (atr.Length != 0 && atrMask.Length != 0)
                     _pkiAtrs.Add(new PkiAtrStruct()
                     {
-                        atr = atrName,
+                        atr = atr,
                         atrMask = atrMask,
                     });
             }
