@@ -501,7 +501,7 @@ namespace FidoKeyManager.ViewModels
                     return;
                 }
 
-                WIN32_ERROR w32res = _pkiAuthenAction switch
+                WIN32_ERROR err = _pkiAuthenAction switch
                 {
                     PkiAuthenActions.InitToken => PkiInitToken(AuthPkiPin),
                     PkiAuthenActions.InitBlankToken => PkiInitToken(null),
@@ -519,12 +519,12 @@ namespace FidoKeyManager.ViewModels
                     return;
                 }
 
-                valid = (w32res == WIN32_ERROR.NO_ERROR);
+                valid = (err == WIN32_ERROR.NO_ERROR);
                 bool isLoginSuccessful = (_pkiAuthenAction == PkiAuthenActions.Login);
 
                 string msg = _pkiAuthenAction switch
                 {
-                    PkiAuthenActions.UnblockUserPin => valid ? Resources.UnblockUserPINSuccessful : (w32res == WIN32_ERROR.ERROR_NOT_AUTHENTICATED ? Resources.WrongPIN : Resources.UnblockUserPINFailed),
+                    PkiAuthenActions.UnblockUserPin => valid ? Resources.UnblockUserPINSuccessful : (err == WIN32_ERROR.ERROR_NOT_AUTHENTICATED ? Resources.WrongPIN : Resources.UnblockUserPINFailed),
                     PkiAuthenActions.InitBlankToken => valid ? Resources.InitializationSuccessful : (RalnonoPki.LastError == RalnonoPki.RalnonoPkiError.PinIncorrect ? Resources.WrongPIN : Resources.InitializationFailed),
                     PkiAuthenActions.InitToken => valid ? Resources.InitializationSuccessful : (RalnonoPki.LastError == RalnonoPki.RalnonoPkiError.PinIncorrect ? Resources.WrongPIN : Resources.InitializationFailed),
                     _ => isAuthentication ? (valid ? "" : Resources.WrongPIN) : (valid ? Resources.NewPINIsSet : Resources.OriginalPINIsWrong),
