@@ -520,7 +520,7 @@ namespace FidoKeyManager.ViewModels
                 }
 
                 valid = (err == WIN32_ERROR.NO_ERROR);
-                bool isLoginSuccessful = (_pkiAuthenAction == PkiAuthenActions.Login);
+                bool isLogin = (_pkiAuthenAction == PkiAuthenActions.Login);
 
                 string msg = _pkiAuthenAction switch
                 {
@@ -532,7 +532,7 @@ namespace FidoKeyManager.ViewModels
 
                 // A successful login skips the dialog and continues at once. A failed login shows
                 // the message without the callback, so the session state is left unchanged.
-                if (isLoginSuccessful)
+                if (isLogin)
                 {
                     if (valid)
                         callback(true);
