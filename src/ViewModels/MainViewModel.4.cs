@@ -141,7 +141,7 @@ namespace FidoKeyManager.ViewModels
             return true;
         }
 
-        public RelayCommand<object>? FactoryResetBackButtonCommand => _factoryResetBackButtonComman ??= new RelayCommand<object>(
+        public RelayCommand<object>? FactoryResetBackButtonCommand => _factoryResetBackButtonCommand ??= new RelayCommand<object>(
             _ =>
             {
                 ToLastPage();

@@ -56,7 +56,7 @@ namespace FidoKeyManager.ViewModels
         private RelayCommand<object> _credMgmtDeleteSaveButtonCommand;
         private RelayCommand<object> _credMgmtDeleteCancelButtonCommand;
         private bool _selectAllRpItems;
-        private RelayCommand<object> _factoryResetBackButtonComman;
+        private RelayCommand<object> _factoryResetBackButtonCommand;
         private RelayCommand<object> _pocketKeyResetResetButtonCommand;
         private RelayCommand<object> _pocketKeyResetCancelButtonCommand;
         private RelayCommand<object> _otpResetResetButtonCommand;
