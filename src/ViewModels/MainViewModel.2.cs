@@ -460,7 +460,7 @@ public partial class MainViewModel : BaseClassPropertyChanged
 
             if (_ralnonoDevices.TryGetValue(SelectedDevice.Model, out var device))
             {
-                result.AddRange(device.AdditioanlFeatures);
+                result.AddRange(device.AdditionalFeatures);
             }
 
             return result.ToArray();

@@ -34,23 +34,23 @@ namespace FidoKeyManager.ViewModels
         {
             {DeviceType.PocketKey, new DeviceProperties(){
                 Id = "50a45b0c-80e7-f944-bf29-f552bfa2e048",
-                Name = "PocketKey", AdditioanlFeatures = [],
+                Name = "PocketKey", AdditionalFeatures = [],
                 OtpMinVersion = "1.00.00.15", PkiMinVersion="999.99.99" }},
             {DeviceType.PocketKeyNFC, new DeviceProperties(){
                 Id = "973446ca-e21c-9a9b-99f5-9b985a67af0f",
-                Name = "PocketKey NFC Card", AdditioanlFeatures = [],
+                Name = "PocketKey NFC Card", AdditionalFeatures = [],
                 OtpMinVersion="1.00.00.8", PkiMinVersion="1.03.00.13" }},
             {DeviceType.PocketKeyPlus, new DeviceProperties(){
                 Id = "c89e6a38-6c00-5426-5aa5-c9cbf48f0382",
-                Name = "PocketKey+", AdditioanlFeatures = [],
+                Name = "PocketKey+", AdditionalFeatures = [],
                 OtpMinVersion="1.00.00.0", PkiMinVersion="999.99.99" }},
             {DeviceType.PocketKeyPlus2, new DeviceProperties(){
                 Id = "c89e6a38-6c00-5426-5aa5-c9cbf48f0382",
-                Name = "PocketKey+ II", AdditioanlFeatures = [],
+                Name = "PocketKey+ II", AdditionalFeatures = [],
                 OtpMinVersion="1.00.00.0", PkiMinVersion="1.04.00.0" }},
             {DeviceType.PocketKeyPlusBio, new DeviceProperties(){
                 Id = "cb4f796c-a20a-af9e-d639-213c1ec247f3",
-                Name = "PocketKey+ Bio", AdditioanlFeatures = [],
+                Name = "PocketKey+ Bio", AdditionalFeatures = [],
                 OtpMinVersion="1.00.00.0", PkiMinVersion="999.99.99" } }
         };
         #endregion

@@ -481,7 +481,7 @@ public partial class MainViewModel : BaseClassPropertyChanged
         public string PkiMinVersion = "";
         public string OtpMinVersion = "";
 
-        public string[] AdditioanlFeatures = [];
+        public string[] AdditionalFeatures = [];
 
         public bool HasPki(string version)
         {
