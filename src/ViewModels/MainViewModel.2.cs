@@ -179,7 +179,7 @@ public partial class MainViewModel : BaseClassPropertyChanged
 
     private void OnPkiNavItemChanged()
     {
-        OnPropertyChanged("IndependantPkiPage");
+        OnPropertyChanged("IndependentPkiPage");
         OnPropertyChanged("PkiSoChangeVisibility");
         OnPropertyChanged("PkiUnblockUserPinVisibility");
         OnPropertyChanged("PkiUserChangeVisibility");

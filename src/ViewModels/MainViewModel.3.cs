@@ -255,7 +255,7 @@ namespace FidoKeyManager.ViewModels
 
         /// <summary>
         /// In FIDO mode, removing the device saved as _savedDeviceItem sends the UI back to Home
-        /// unless IndependantMainPage is set. A removed selection falls back to the first remaining
+        /// unless IndependentMainPage is set. A removed selection falls back to the first remaining
         /// device, or null when none remain, and is set on the UI dispatcher.
         /// </summary>
         private void RemoveDevice(string devicePath)
@@ -269,7 +269,7 @@ namespace FidoKeyManager.ViewModels
                 if (device != null)
                 {
                     _ = DeviceList.Remove(device);
-                    if (IsFidoSelected && device == _savedDeviceItem && !IndependantMainPage)
+                    if (IsFidoSelected && device == _savedDeviceItem && !IndependentMainPage)
                     {
                         RunTask(() => CurrentPage = NavItem.Pages.Home);
                     }

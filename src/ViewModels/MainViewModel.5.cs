@@ -477,7 +477,7 @@ namespace FidoKeyManager.ViewModels
             BindingOperations.EnableCollectionSynchronization(PkiList, _pkiListLock);
         }
 
-        public bool IndependantPkiPage
+        public bool IndependentPkiPage
         {
             // These are the standalone PKI settings pages; EnumeratePkiList does not navigate away
             // while one of them is open.
@@ -643,7 +643,7 @@ namespace FidoKeyManager.ViewModels
                 // navigation returns to Home. Selection then falls back to the first token, or
                 // null when the list is empty.
                 var oldSelected = PkiList.FirstOrDefault(x => x.SerialNumber == _savedPkiItem?.SerialNumber);
-                if (!IsFidoSelected && oldSelected == null && !IndependantMainPage && !IndependantPkiPage)
+                if (!IsFidoSelected && oldSelected == null && !IndependentMainPage && !IndependentPkiPage)
                 {
                     RunTask(() => CurrentPage = Models.NavItem.Pages.Home);
                 }

@@ -272,11 +272,11 @@ namespace FidoKeyManager.ViewModels
         /// Lists the main pages on which IsFidoSelected may change without leaving the page. This
         /// is false when no main item is selected.
         /// </summary>
-        public bool IndependantMainPage => new[] { NavItem.Pages.Home, NavItem.Pages.PkiInitialization, NavItem.Pages.About }
+        public bool IndependentMainPage => new[] { NavItem.Pages.Home, NavItem.Pages.PkiInitialization, NavItem.Pages.About }
             .Any(x => x == SelectedMainNavItem?.Page);
 
         /// <summary>
-        /// OnFidoSelectedChanged runs before the page check, so IndependantMainPage is read against
+        /// OnFidoSelectedChanged runs before the page check, so IndependentMainPage is read against
         /// its outcome. Selecting FIDO always goes to Home. Deselecting it stays put only on Home,
         /// PkiInitialization or About, and then just refreshes the title.
         /// </summary>
@@ -290,7 +290,7 @@ namespace FidoKeyManager.ViewModels
 
                 OnFidoSelectedChanged();
 
-                if (!IndependantMainPage || IsFidoSelected)
+                if (!IndependentMainPage || IsFidoSelected)
                     CurrentPage = NavItem.Pages.Home;
                 else
                     OnPropertyChanged(nameof(NavigationTitle));
