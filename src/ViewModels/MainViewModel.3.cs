@@ -846,7 +846,7 @@ namespace FidoKeyManager.ViewModels
         private string _newPkiPin = "";
         private string _confirmPkiPin = "";
         private string _authPkiPin = "";
-        private string _authpkiCertPassword = "";
+        private string _authPkiCertPassword = "";
         private string _certFilePath = "";
         private readonly uint _maxTokenNameLen = 32;
         private readonly uint _maxDefaultTokenPinRetry = 8;

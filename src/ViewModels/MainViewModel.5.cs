@@ -786,7 +786,7 @@ namespace FidoKeyManager.ViewModels
         bool CheckPkiPasswordInputDone()
         {
             // The password is accepted at 1 to 255 characters.
-            return AuthpkiCertPassword.Length > 0 && AuthpkiCertPassword.Length < 256;
+            return AuthPkiCertPassword.Length > 0 && AuthPkiCertPassword.Length < 256;
         }
 
         public bool PkiEnabled => !Busy && _ralnonoPki.Pkcs11LibraryReady;
@@ -912,16 +912,16 @@ namespace FidoKeyManager.ViewModels
             }
         }
 
-        public string AuthpkiCertPassword
+        public string AuthPkiCertPassword
         {
-            get => _authpkiCertPassword;
+            get => _authPkiCertPassword;
             set
             {
-                _authpkiCertPassword = value;
+                _authPkiCertPassword = value;
                 // The password shares _pkiPinInputDone with the PIN fields, so the last setter
                 // written decides the flag.
                 _pkiPinInputDone = CheckPkiPasswordInputDone();
-                OnPropertyChanged(nameof(AuthpkiCertPassword));
+                OnPropertyChanged(nameof(AuthPkiCertPassword));
             }
         }
 

@@ -195,7 +195,7 @@ namespace FidoKeyManager.ViewModels
         private void ClearPkiPins()
         {
             AuthPkiPin = "";
-            AuthpkiCertPassword = "";
+            AuthPkiCertPassword = "";
             CurrentPkiPin = "";
             NewPkiPin = "";
             ConfirmPkiPin = "";
@@ -580,7 +580,7 @@ namespace FidoKeyManager.ViewModels
             {
                 Busy = true;
 
-                using var certs = RalnonoPki.LoadCertificates(_certFilePath, AuthpkiCertPassword);
+                using var certs = RalnonoPki.LoadCertificates(_certFilePath, AuthPkiCertPassword);
                 // Certificates already on the token are dropped first. If all of them were
                 // duplicates, the count is 0 and the reported result is whether anything was
                 // excluded.
