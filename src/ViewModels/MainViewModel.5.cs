@@ -656,12 +656,12 @@ namespace FidoKeyManager.ViewModels
             Busy = false;
         }
 
-        void PkiReloadLibrary(bool upatePkiList)
+        void PkiReloadLibrary(bool updatePkiList)
         {
             // re-attempt initialization
             _ralnonoPki.ReloadLibrary();
             // update token list if requested
-            if (upatePkiList)
+            if (updatePkiList)
             {
                 // Enumeration waits 500 ms after the library reload before it runs.
                 _enumeratePkiListTask.Start(TimeSpan.FromMilliseconds(500), () => {
