@@ -657,12 +657,10 @@ namespace FidoKeyManager.ViewModels
         // Authenticate OtpPIN
         private WIN32_ERROR OtpPinAuthenticate()
         {
-            var r = RunDevice(() =>
+            return RunDevice(() =>
             {
                 return _ctap2.RalnonoOtpPinAuthenticate(AuthOtpPin);
             }, CurrentDevicePath);
-
-            return r;
         }
 
         // Save OtpPIN button handler
